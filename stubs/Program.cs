@@ -1,0 +1,7 @@
+namespace Stubs
+{
+    public static class Program
+    {
+        public static int Main(string[] args) { return 0; }
+    }
+}
