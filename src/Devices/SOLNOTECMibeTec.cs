@@ -292,7 +292,7 @@ namespace SOLNOTEC.Devices
                         _outletOverrideUntil[outlet] = DateTime.UtcNow.AddSeconds(10);
                         // The result decides whether onUpdate is raised, outside the lock, a few
                         // lines below.
-                        trigger = target.nSetSwitching(on, target.Name);
+                        trigger = target.SetLocal(on, target.Name);
                     }
                 }
                 // No override is recorded on rejection. Asking for an immediate poll makes the
@@ -505,7 +505,7 @@ namespace SOLNOTEC.Devices
                     if (_outlets.TryGetValue(index, out outlet) && outlet.ApiId != id)
                     {
                         onConsole?.Invoke("SOLNOTECMibeTec outlet " + index + " is now " + id + " (was " + outlet.ApiId + ")");
-                        outlet.nSetApiId(id);
+                        outlet.SetApiId(id);
                     }
                     if (outlet == null) { outlet = new MibeTecOutlet(this, index, id); outlet.onConsole = onConsole; outlet.isAvailable = true; _outlets[index] = outlet; added.Add(outlet); }
                     // Within the window the commanded state wins. If "on" was sent and a poll 3
@@ -517,7 +517,7 @@ namespace SOLNOTEC.Devices
                         if (DateTime.UtcNow >= until) { _outletOverride.Remove(index); _outletOverrideUntil.Remove(index); }
                         else if (on != pending) { onConsole?.Invoke("SOLNOTECMibeTec outlet " + index + " reads " + on + " while the command pending for it is " + pending); on = pending; }
                     }
-                    if (outlet.nSetSwitching(on, name)) { changed.Add(outlet); }
+                    if (outlet.SetLocal(on, name)) { changed.Add(outlet); }
                 }
                 // Updated before the surplus check, which marks every available outlet numbered
                 // above it unavailable and announces it.
