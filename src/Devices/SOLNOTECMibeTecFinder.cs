@@ -220,7 +220,7 @@ namespace SOLNOTEC.Devices
                 square.setConsole (onConsole);
                 square.onException = onException;
 
-                bool? ok = square.Login (f.Address , username , password , f.Port , out JObject  status);
+                bool? ok = square.nLogin (f.Address , username , password , f.Port , out JObject  status);
 
                 square.Dispose ();
 

@@ -237,28 +237,31 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
                     // delegates on the device, so each access sees the device's current values; up
                     // to 48 rows.
                     unit.outlets = new CPLLCSDKPowerOutlets(this, unit.id, "MibeTec",
-                        () => device.outlets, (outlet, on) => device.power(outlet, on)
+                        () => device.Outlets.Values, (outlet, on) => device.setOutlet(outlet.Number, on)
                     ) {
                         Item = "OUTLET",
                         Rows = 48,
-                        name = () => device.name,
-                        model = () => device.description,
-                        isOnline = () => device.running
+                        name = () => device.Name,
+                        model = () => device.Model,
+                        isOnline = () => device.isOnline,
+                        number = o => o.Number
                     };
                     unitsById[unit.id] = unit;
                 }
 
                 unit.device.onException = onException;
                 unit.device.onError = onError;
-                // These device events all call linkUnit, which does nothing while the credentials
-                // and interval still match linkKey, so repeated events cost little. A refused
-                // login disables the unit, and linkUnit then returns early until updateConfigured
-                // or onFound enables it again.
+                // These device events call linkUnit, which does nothing while the credentials
+                // and interval still match linkKey, so repeated events cost little, and hand the
+                // outlets on to the outlet set: added outlets are read, a changed one is pushed,
+                // and a status refreshes name and availability. A refused login disables the
+                // unit, and linkUnit then returns early until updateConfigured or onFound enables
+                // it again.
                 unit.device.onInvalidIP = () => linkUnit(unit);
                 unit.device.onInvalidLogin = () => unit.enabled = false;
-                unit.device.onAdd = (added) => linkUnit(unit);
-                unit.device.onUpdate = (updated) => linkUnit(unit);
-                unit.device.onStatus = (status) => linkUnit(unit);
+                unit.device.onAdd = (added) => { linkUnit(unit); unit.outlets.read(); };
+                unit.device.onUpdate = (updated) => { linkUnit(unit); unit.outlets.changed(updated); };
+                unit.device.onStatus = (status) => { linkUnit(unit); unit.outlets.refresh(); };
                 unit.device.setConsole(onConsole);
 
                 return unit;

@@ -1,0 +1,45 @@
+/*
+ * The rest of SOLNOTECMibeTecFinder: which browsed hosts may be units, and the web service record
+ * of each, looked up by browsing the HTTPS service type first and the other web type after.
+ */
+using SOLNOTEC.Support;
+using System;
+using System.Linq;
+
+namespace SOLNOTEC.Devices
+{
+    public partial class SOLNOTECMibeTecFinder
+    {
+        /// <summary>
+        /// A host may be a unit when, with the fixed suffix stripped, it starts with the fixed
+        /// prefix or contains the second fixed text, ignoring case.
+        /// </summary>
+        private static bool LooksLikeMibeTec (string h)
+        {
+            string x = PTRHost (h);
+
+            return x != string.Empty &&
+                  (x.StartsWith (c.sn ( 1257632276 ) , StringComparison.OrdinalIgnoreCase) ||
+                   x.IndexOf (c.sn ( 1257632419 ) , StringComparison.OrdinalIgnoreCase) >= 0);
+        }
+
+        /// <summary>
+        /// The first record of this host among the HTTPS records, else among the other web
+        /// records; null when neither holds one.
+        /// </summary>
+        private SOLNOTECMdnsService ConfigService (string host)
+        {
+            foreach (string service in new [] { c.sn ( 1257632358 ) , c.sn ( 1257632372 ) })
+            {
+                SOLNOTECMdnsService found = Browse (service).FirstOrDefault (s => string.Equals (PTRHost (s.Host) , PTRHost (host) , StringComparison.OrdinalIgnoreCase));
+
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+
+            return null;
+        }
+    }
+}
