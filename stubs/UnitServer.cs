@@ -35,6 +35,7 @@ namespace Stubs
         {
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Start();
             Console.WriteLine("unit \"" + name + "\" on 127.0.0.1:" + port + " with " + outlets.Count + " outlets");
             while (true)
