@@ -2,7 +2,8 @@
  * Does the host's part for the driver: creates the Platform, applies the settings given on the
  * command line, prints each paired device with its outlets and each update, and carries out the
  * commands typed on standard input (see Host.Command).
- *   dotnet run --project example -- --units "127.0.0.1:8081;127.0.0.1:8082" --user admin
+ * Without --units no unit is configured and only discovery finds units.
+ *   dotnet run --project example -- --units "127.0.0.1:8081;localhost:8082" --user admin
  *       --password secret [--poll 30] [--native true|false]
  */
 using System;
@@ -14,7 +15,7 @@ namespace Example
     {
         public static int Main(string[] args)
         {
-            var settings = new Dictionary<string, string>();
+            var settings = new Dictionary<string, string> { ["Devices to Show"] = "" };
             string[] names = { "--units", "Devices to Show", "--user", "Username", "--password", "Password", "--poll", "Polling seconds", "--native", "Native power" };
             for (int i = 0; i + 1 < args.Length; i += 2)
             {

@@ -13,10 +13,15 @@ namespace Stubs
             switch (args.FirstOrDefault())
             {
                 case "unit" when args.Length >= 5:
-                    new UnitServer(args[2], args[3], args[4], args.Skip(5)).Run(int.Parse(args[1]));
+                    string[] at = args[1].Split(':');
+                    new UnitServer(args[2], args[3], args[4], args.Skip(5)).Run(at.Length > 1 ? at[0] : "127.0.0.1", int.Parse(at[^1]));
+                    return 0;
+                case "mdns" when args.Length >= 4:
+                    new MdnsResponder(args[2], args.Skip(3)).Run(int.Parse(args[1]));
                     return 0;
             }
-            Console.Error.WriteLine("usage: unit <port> <user> <password> <unit name> <outlet name>=<0|1> ...");
+            Console.Error.WriteLine("usage: unit [<address>:]<port> <user> <password> <unit name> <outlet name>=<0|1> ...");
+            Console.Error.WriteLine("       mdns <udp port> <service type>[,<service type>...] <host>=<address>:<port> ...");
             return 2;
         }
     }

@@ -3,8 +3,9 @@
  * with basic authentication. GET /api/info gives the unit's identity and its outlets, GET
  * /api/status its status, POST <outlet id>/on or /off switches an outlet and answers true. The
  * outlets are kept in memory from the command line, so a read after a switch shows the change;
- * wrong credentials get 401.
- *   dotnet run --project stubs -- unit <port> <user> <password> <unit name> <outlet name>=<0|1> ...
+ * wrong credentials get 401. /api/status answers under the field names that the driver reads, which
+ * are hidden strings (c.sn), whatever their text.
+ *   dotnet run --project stubs -- unit [<loopback address>:]<port> <user> <password> <unit name> <outlet name>=<0|1> ...
  */
 using System;
 using System.Collections.Generic;
@@ -17,6 +18,7 @@ namespace Stubs
     public class UnitServer
     {
         readonly string user, password, name;
+        string mac;
         readonly List<(string name, bool on)> outlets = new List<(string, bool)>();
 
         public UnitServer(string user, string password, string name, IEnumerable<string> outletArgs)
@@ -31,13 +33,14 @@ namespace Stubs
 
         public static string OutletId(int number) => "/api/outlets/" + number + "/";
 
-        public void Run(int port)
+        public void Run(string address, int port)
         {
             var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Prefixes.Add("http://localhost:" + port + "/");
+            listener.Prefixes.Add("http://" + address + ":" + port + "/");
+            if (address == "127.0.0.1") listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Start();
-            Console.WriteLine("unit \"" + name + "\" on 127.0.0.1:" + port + " with " + outlets.Count + " outlets");
+            mac = "02:00:00:00:" + (port >> 8).ToString("x2") + ":" + (port & 255).ToString("x2");
+            Console.WriteLine("unit \"" + name + "\" on " + address + ":" + port + " with " + outlets.Count + " outlets");
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
@@ -87,7 +90,7 @@ namespace Stubs
                 ["model"] = "MibeTec stand-in",
                 ["serial_number"] = "SN-" + name,
                 ["firmware_version"] = "1.0",
-                ["interfaces"] = new JArray("02:00:00:00:00:01"),
+                ["interfaces"] = new JArray(mac),
                 ["devices"] = new JArray(new JObject
                 {
                     ["name"] = name,
@@ -97,6 +100,11 @@ namespace Stubs
             };
         }
 
-        JObject Status() => new JObject { ["name"] = name };
+        JObject Status() => new JObject
+        {
+            [SOLNOTEC.c.sn(1257632494)] = SOLNOTEC.c.sn(1257632480),
+            [SOLNOTEC.c.sn(1257631297)] = "MibeTec stand-in",
+            [SOLNOTEC.c.sn(1257631330)] = new JArray(mac),
+        };
     }
 }

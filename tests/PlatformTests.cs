@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("mdns")]
     public class PlatformTests
     {
         static Dictionary<string, string> Settings(string units, string password, bool native) => new Dictionary<string, string>

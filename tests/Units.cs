@@ -19,10 +19,12 @@ namespace Tests
 
         public static int Start(string name, params string[] outlets) => Start(FreePort(), name, outlets);
 
-        public static int Start(int port, string name, params string[] outlets)
+        public static int Start(int port, string name, params string[] outlets) => Start("127.0.0.1", port, "secret", name, outlets);
+
+        public static int Start(string address, int port, string password, string name, params string[] outlets)
         {
-            var server = new UnitServer("admin", "secret", name, outlets);
-            new Thread(() => server.Run(port)) { IsBackground = true }.Start();
+            var server = new UnitServer("admin", password, name, outlets);
+            new Thread(() => server.Run(address, port)) { IsBackground = true }.Start();
             Thread.Sleep(200);
             return port;
         }
