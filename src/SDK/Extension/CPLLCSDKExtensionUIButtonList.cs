@@ -1,7 +1,7 @@
 /*
  * A UI list of number buttons, numbered from firstId, each named item and its position until
- * setName names it. A press raises onPress; an interlock list keeps one button on, the selected
- * one, and setMode selects a button by name.
+ * setName names it. An interlock list keeps one button on, the selected one, and setMode selects a
+ * button by name.
  */
 using System;
 using System.Linq;
@@ -11,7 +11,6 @@ namespace SOLNOTEC.SDK.Extension
 {
     public class CPLLCSDKExtensionUIButtonList
     {
-        public Action<int> onPress;
         protected readonly string[] names;
         protected readonly bool[] states;
 
@@ -33,8 +32,6 @@ namespace SOLNOTEC.SDK.Extension
         public bool isOn( int index ) => states[index];
 
         public void setName( int index, string name ) { lock ( states ) names[index] = name; }
-
-        public virtual void press( int index ) { onPress?.Invoke( index ); }
     }
 
     public class CPLLCSDKExtensionUIListInterlock : CPLLCSDKExtensionUIButtonList
@@ -51,12 +48,6 @@ namespace SOLNOTEC.SDK.Extension
         {
             int index = Array.IndexOf( names, mode );
             if ( index >= 0 ) select( index );
-        }
-
-        public override void press( int index )
-        {
-            select( index );
-            base.press( index );
         }
 
         private void select( int index )
