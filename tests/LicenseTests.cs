@@ -61,6 +61,15 @@ namespace Tests
             Assert.True(SOLNOTECLicenseFiles.flagExists(folder, "Sku"));
             SOLNOTECLicenseFiles.delete(folder, "Sku");
             Assert.False(SOLNOTECLicenseFiles.flagExists(folder, "Sku"));
+
+            // list and clearFolder match the files by the hidden pattern: with its stand-in, only the
+            // file named by its digits.
+            SOLNOTECLicenseFiles.writeFlag(folder, "Sku");
+            SOLNOTECLicenseFiles.writeFlag(folder, c.sn(1257633528));
+            Assert.Equal(new[] { c.sn(1257633528) }, SOLNOTECLicenseFiles.list(folder).ConvertAll(k => k.sku));
+            SOLNOTECLicenseFiles.clearFolder(folder);
+            Assert.Empty(SOLNOTECLicenseFiles.list(folder));
+            Assert.True(SOLNOTECLicenseFiles.flagExists(folder, "Sku"));
         }
 
         [Fact]
