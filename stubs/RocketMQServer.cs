@@ -26,8 +26,7 @@ namespace Stubs
     public class RocketMQServer
     {
         readonly string topic, accessKey, secretKey;
-        readonly List<byte[]> records = new List<byte[]>();
-        readonly List<string> recordTags = new List<string>();
+        readonly List<(string tags, byte[] record)> records = new List<(string, byte[])>();
         readonly Dictionary<string, long> committed = new Dictionary<string, long>();
         int port;
 
@@ -44,10 +43,10 @@ namespace Stubs
         {
             string[] parts = message.Split(new[] { ':' }, 3);
             string tags = parts.Length == 3 ? parts[0] : "", keys = parts.Length == 3 ? parts[1] : "";
+            byte[] body = Encoding.UTF8.GetBytes(parts[^1]);
             lock (records)
             {
-                records.Add(Record(records.Count, topic, tags, keys, Encoding.UTF8.GetBytes(parts[^1]), parts[^1].Length > 4096));
-                recordTags.Add(tags);
+                records.Add((tags, Record(records.Count, topic, tags, keys, body, body.Length > 4096)));
                 Monitor.PulseAll(records);
                 Console.WriteLine("put " + (records.Count - 1) + ": topic " + topic + ", tags " + tags + ", keys " + keys + ", body " + parts[^1]);
             }
@@ -191,11 +190,10 @@ namespace Stubs
                 DateTime until = DateTime.UtcNow.AddMilliseconds(long.Parse(ext["LongPullingTimeout"]));
                 while (records.Count <= offset && DateTime.UtcNow < until) Monitor.Wait(records, until - DateTime.UtcNow);
                 for (; next < records.Count && next < offset + max; next++)
-                    if (subscribed.Contains("*") || subscribed.Contains(recordTags[(int)next])) found.Write(records[(int)next]);
+                    if (subscribed.Contains("*") || subscribed.Contains(records[(int)next].tags)) found.Write(records[(int)next].record);
             }
-            var offsets = new JObject { ["nextBeginOffset"] = next.ToString(), ["minOffset"] = "0", ["maxOffset"] = records.Count.ToString() };
             if (next > offset) Console.WriteLine("pull from " + offset + ": " + (next - offset) + " message(s)");
-            Reply(stream, opaque, found.Length > 0 ? 0 : 19, null, offsets, found.ToArray(), false);
+            Reply(stream, opaque, found.Length > 0 ? 0 : 19, null, new JObject { ["nextBeginOffset"] = next.ToString() }, found.ToArray(), false);
         }
 
         static void Reply(NetworkStream stream, int opaque, int code, string remark, JObject ext, byte[] body, bool oneway)
