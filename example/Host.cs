@@ -55,7 +55,7 @@ namespace Example
             if (tiles[0] is CPLLCSDKPairedListRelays list)
             {
                 SOLNOTECRelayDevice relay = number >= 1 && number <= list.Relays.Count ? list.Relays[number - 1] : null;
-                if (relay == null || words[0] == "cycle") { print("no " + words[0] + " for row " + number); return false; }
+                if (relay == null || !new[] { "on", "off", "toggle" }.Contains(words[0])) { print("no " + words[0] + " for row " + number); return false; }
                 list.press(number - 1, words[0] == "on" || (words[0] == "toggle" && !relay.isOn));
                 return true;
             }

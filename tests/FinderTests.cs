@@ -33,8 +33,11 @@ namespace Tests
             int a = Units.Start("Rack A", "Lamp=1"), b = Units.Start("127.0.0.2", Units.FreePort(), "other", "Rack B", "Heater=0");
             Responder(c.sn(1257632276) + "a=127.0.0.1:" + a, c.sn(1257632276) + "b=127.0.0.2:" + b);
             await Task.Yield();
-            var finder = new SOLNOTECMibeTecFinder { seconds = 1 };
+            var finder = new SOLNOTECMibeTecFinder { seconds = 6 };
+            var watch = System.Diagnostics.Stopwatch.StartNew();
             var found = finder.Find("admin", "secret").OrderBy(f => f.Address).ToList();
+            // One browse for the hosts, then each host's two lookups together in one more (not 6 + 6 + 6 s).
+            Assert.InRange(watch.Elapsed.TotalSeconds, 0, 15);
             Assert.Equal(2, found.Count);
             Assert.Equal(("127.0.0.1", a, "MibeTec stand-in", false), (found[0].Address, found[0].Port, found[0].Model, found[0].LoginRefused));
             Assert.NotEmpty(found[0].MAC);

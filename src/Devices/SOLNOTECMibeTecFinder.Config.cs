@@ -1,10 +1,12 @@
 /*
  * The rest of SOLNOTECMibeTecFinder: which browsed hosts may be units, and the web service record
- * of each, looked up by browsing the HTTPS service type first and the other web type after.
+ * of each, looked up by browsing the HTTPS service type and the other web type at the same time, so
+ * that both fit in one browse time; the HTTPS record is taken first.
  */
 using SOLNOTEC.Support;
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace SOLNOTEC.Devices
 {
@@ -29,9 +31,9 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private SOLNOTECMdnsService ConfigService (string host)
         {
-            foreach (string service in new [] { c.sn ( 1257632358 ) , c.sn ( 1257632372 ) })
+            foreach (var browse in new [] { c.sn ( 1257632358 ) , c.sn ( 1257632372 ) }.Select (service => Task.Run (() => Browse (service))).ToList ())
             {
-                SOLNOTECMdnsService found = Browse (service).FirstOrDefault (s => string.Equals (PTRHost (s.Host) , PTRHost (host) , StringComparison.OrdinalIgnoreCase));
+                SOLNOTECMdnsService found = browse.Result.FirstOrDefault (s => string.Equals (PTRHost (s.Host) , PTRHost (host) , StringComparison.OrdinalIgnoreCase));
 
                 if (found != null)
                 {
