@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 using SOLNOTEC.Support;
 using Xunit;
@@ -22,6 +23,7 @@ namespace Tests
             Assert.Equal("Rack A", unit.Name);
             Assert.Equal(new[] { "Lamp", "Fan", "Printer" }, unit.Outlets.Values.Select(o => o.Name));
             Assert.Equal(new[] { true, false, true }, unit.Outlets.Values.Select(o => o.isOn));
+            Assert.Equal(new[] { SOLNOTECMoveState.Closed, SOLNOTECMoveState.Open, SOLNOTECMoveState.Closed }, unit.Outlets.Values.Select(o => o.state));
 
             unit.setOutlet(1, false);
             unit.setOutlet(2, true);

@@ -28,13 +28,14 @@ namespace Tests
             Folders.Use();
             Environment.SetEnvironmentVariable("SOLNOTEC_MDNS", "127.0.0.1:" + Units.FreePort());
             int a = Units.Start("Rack A", "Lamp=1", "Fan=1"), b = Units.Start("Rack B", "Heater=0");
+            int c = Units.Start("127.0.0.2", Units.FreePort(), "secret", "Rack C", "Printer=1");
             var lines = new List<string>();
             using var host = new Host(line => { lock (lines) lines.Add(line); });
-            string units = "127.0.0.1:" + a + ";localhost:" + b;
+            string units = "127.0.0.1:" + a + ";localhost:" + b + ";https://127.0.0.2:" + Units.StartTls("127.0.0.2", c);
 
             Assert.NotEmpty(host.Apply(Settings(units, "wrong", false)));
             Assert.Empty(host.Apply(Settings(units, "secret", false)));
-            await Until(() => host.Platform.PairedDevices.Count == 2);
+            await Until(() => host.Platform.PairedDevices.Count == 3);
             var rackA = host.Platform.PairedDevices.OfType<CPLLCSDKPairedListRelays>().Single(t => t.device.Name == "Rack A");
             Assert.Equal(new[] { "Lamp", "Fan" }, rackA.Names.Take(2));
 

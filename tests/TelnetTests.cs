@@ -58,8 +58,11 @@ namespace Tests
             await Task.Yield();
             using var server = new Server(false);
             using var telnet = new SOLNOTECTelnet();
+            var trace = new List<string>();
+            telnet.setConsole(line => { lock (trace) trace.Add(line); });
             Assert.True(telnet.Connect("127.0.0.1", server.Port, 5));
             Assert.Equal(SOLNOTECTelnetLogin.LoggedIn, telnet.Login("admin", "secret", @"\$ ", 5000));
+            lock (trace) Assert.DoesNotContain(trace, line => line.Contains("secret"));
             lock (server.Received) Assert.Equal(new byte[] { IAC, DO, 1 }, server.Received.Take(3));
             Assert.True(telnet.Write("show outlets"));
             Assert.EndsWith("you said show outlets", telnet.Expect("you said [a-z ]+", 5000));

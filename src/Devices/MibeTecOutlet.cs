@@ -72,7 +72,7 @@ namespace SOLNOTEC.Devices
             // are written even when nothing changed.
             bool changed = (isOn != on) || ((!string.IsNullOrEmpty (name)) && (name != Name));
             isOn  = on;
-            state = on ? SOLNOTECMoveState.Open : SOLNOTECMoveState.Closed ;
+            state = on ? SOLNOTECMoveState.Closed : SOLNOTECMoveState.Open ;
             if (!string.IsNullOrEmpty (name))
             {
                 Name = name;

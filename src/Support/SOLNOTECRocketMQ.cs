@@ -512,7 +512,7 @@ namespace SOLNOTEC.Support {
 				return;
 			}
 			if(failure != null) {
-				try { onError?.Invoke(failure); } catch(Exception ex) { onException?.Invoke("RocketMQ.Error(): q{0}", ex); }
+				try { onError?.Invoke(failure); } catch(Exception ex) { onException?.Invoke(string.Format("RocketMQ.Error(): q{0}", q.queueId), ex); }
 			}
 
 			if(delay <= 0) StartPull(q);

@@ -186,7 +186,7 @@ public class SOLNOTECTelnet : IDisposable {
 					Write(username ?? string.Empty);
 				else {
 					passwordSent = true;
-					Write(password ?? string.Empty);
+					Write(password ?? string.Empty, true);
 				}
 			}
 			onConsole?.Invoke("SOLNOTECTelnet.Login>timedout/");
@@ -197,9 +197,9 @@ public class SOLNOTECTelnet : IDisposable {
 		return SOLNOTECTelnetLogin.NoAnswer;
 	}
 
-	/// <summary>Send one line (LineEnd appended, IAC bytes escaped).</summary>
-	public bool Write(string line) {
-		onConsole?.Invoke("SOLNOTECTelnet.Write>" + line);
+	/// <summary>Send one line (LineEnd appended, IAC bytes escaped); a secret line is traced as ***.</summary>
+	public bool Write(string line, bool secret = false) {
+		onConsole?.Invoke("SOLNOTECTelnet.Write>" + (secret ? "***" : line));
 		try {
 			SOLNOTECTcp current = tcp;
 			if (current == null || !isConnected)

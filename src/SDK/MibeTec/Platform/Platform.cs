@@ -118,16 +118,17 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
             if ( isLinkStep(action, step) && jsh().Count == 0 ) {
                 string username = jsg().getString("Username")?.Trim() ?? string.Empty;
                 string password = jsg().getString("Password") ?? string.Empty;
-                List<KeyValuePair<string, int>> configured = parseHosts(jsg().getString("Devices to Show") ?? string.Empty);
+                List<(string Key, int Value, bool https)> configured = parseHosts(jsg().getString("Devices to Show") ?? string.Empty);
 
                 // Early credential validation: probe the first configured unit before linking.
-                KeyValuePair<string, int> target = configured.Count > 0
+                (string Key, int Value, bool https) target = configured.Count > 0
                     ? configured[0]
-                    : snapshotUnits().Where(u => !u.discovered).Select(u => new KeyValuePair<string, int>(u.address, u.port)).FirstOrDefault();
+                    : snapshotUnits().Where(u => !u.discovered).Select(u => (u.address, u.port, u.useHttps)).FirstOrDefault();
                 // The target is the first configured host or, when the list is empty, the first
-                // manually added unit; with neither, it is the default pair whose Key is null, and
+                // manually added unit; with neither, it is the default entry whose Key is null, and
                 // the check is skipped. A failed check returns before the credentials change, so
                 // nothing is linked with them.
+                loginProbe.useHttps = target.https;
                 if ( target.Key != null && loginProbe.checkLogin(target.Key, username, password, target.Value) == false ) {
                     CPLLCIO.invalidUsernamePassword(jsh(), jsg());
                     return;
@@ -144,8 +145,8 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
                 // already present, so only new hosts create units.
                 updateConfigured(configured);
 
-                foreach ( KeyValuePair<string, int> host in configured )
-                    addUnit(host.Key, host.Value, null, false, false);
+                foreach ( (string Key, int Value, bool https) host in configured )
+                    addUnit(host.Key, host.Value, null, false, host.https);
 
                 onEnd();
 
@@ -158,17 +159,19 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
             }
         } //applyConfiguration
 
-        private void updateConfigured(List<KeyValuePair<string, int>> hosts) {
+        private void updateConfigured(List<(string Key, int Value, bool https)> hosts) {
             onConsole?.Invoke($"{majorVersion}.Platform.hdo b.Count={hosts.Count}");
             // Only manually added units are reconciled; discovered units stay as they are.
             foreach ( Unit unit in snapshotUnits().Where(u => !u.discovered) ) {
                 if ( hosts.Any(h => h.Key == unit.address) ) {
                     int port = hosts.First(h => h.Key == unit.address).Value;
+                    bool https = hosts.First(h => h.Key == unit.address).https;
                     // Clearing linkKey forces the next linkUnit to relink; it is cleared only when
-                    // the port differs or the unit was disabled, so an unchanged host keeps its
-                    // link.
-                    bool changed = port != unit.port || !unit.enabled;
+                    // the port or scheme differs or the unit was disabled, so an unchanged host
+                    // keeps its link.
+                    bool changed = port != unit.port || https != unit.useHttps || !unit.enabled;
                     unit.port = port;
+                    unit.useHttps = https;
                     unit.enabled = true;
                     if ( changed )
                         unit.linkKey = null;
@@ -187,9 +190,9 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
             }
         }
 
-        private List<KeyValuePair<string, int>> parseHosts(string list) {
+        private List<(string Key, int Value, bool https)> parseHosts(string list) {
             onConsole?.Invoke("Platform.hdo b=" + list);
-            List<KeyValuePair<string, int>> hosts = new List<KeyValuePair<string, int>>();
+            List<(string Key, int Value, bool https)> hosts = new List<(string Key, int Value, bool https)>();
             foreach ( string entry in list.Split(new char[] {
                 ',',
                 ';',
@@ -209,7 +212,7 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
                     port = 0;
                 if ( https && port == 0 )
                     port = 443;
-                hosts.Add(new KeyValuePair<string, int>(host, port));
+                hosts.Add((host, port, https));
             } //for
             return hosts;
         }
