@@ -164,8 +164,9 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
             // Only manually added units are reconciled; discovered units stay as they are.
             foreach ( Unit unit in snapshotUnits().Where(u => !u.discovered) ) {
                 if ( hosts.Any(h => h.Key == unit.address) ) {
-                    int port = hosts.First(h => h.Key == unit.address).Value;
-                    bool https = hosts.First(h => h.Key == unit.address).https;
+                    (string Key, int Value, bool https) entry = hosts.First(h => h.Key == unit.address);
+                    int port = entry.Value;
+                    bool https = entry.https;
                     // Clearing linkKey forces the next linkUnit to relink; it is cleared only when
                     // the port or scheme differs or the unit was disabled, so an unchanged host
                     // keeps its link.
