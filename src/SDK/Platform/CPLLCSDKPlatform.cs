@@ -1,9 +1,10 @@
 /*
  * Base of every driver platform that the control system's device-driver host creates. It holds the
- * settings that the driver declares (jsg) and their current errors (jsh), hands the user's settings
- * to the driver's apply callback, keeps the devices that the driver pairs for the host and forwards
- * the driver's updates, errors and exceptions to it. A debug switch turns the console callback on
- * and off. When the native-power setting changes, every paired tile is paired again.
+ * settings that the driver declares (getSettings) and their current errors (getSettingErrors),
+ * hands the user's settings to the driver's apply callback, keeps the devices that the driver pairs
+ * for the host and forwards the driver's updates, errors and exceptions to it. A debug switch turns
+ * the console callback on and off. When the native-power setting changes, every paired tile is
+ * paired again.
  */
 namespace SOLNOTEC.SDK.Platform
 {
@@ -93,9 +94,9 @@ namespace SOLNOTEC.SDK.Platform
 
         protected void endPlatform() { onConsole?.Invoke(nameof(endPlatform) + ' ' + settings.Names.Count); }
 
-        protected CPLLCSDKSettings jsg() => settings;
+        protected CPLLCSDKSettings getSettings() => settings;
 
-        protected Dictionary<string, string> jsh() => errors;
+        protected Dictionary<string, string> getSettingErrors() => errors;
 
         protected void useApply(Action<DataDrivenConfigurationController.ApplyConfigurationAction, string> callback) { apply = callback; }
 

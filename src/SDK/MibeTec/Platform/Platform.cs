@@ -1,9 +1,9 @@
 /*
  * Presents networked power units as power devices with switchable outlets, keeping one Unit record
  * per unit in a dictionary keyed by device id. The constructor declares the settings. On a link
- * step with jsh() empty, applyConfiguration checks the login, stores the credentials and interval,
- * reconciles the configured host list and queues a link for each enabled unit before starting
- * discovery. Discovery runs on a timer and on demand, and turns each found unit into a new or
+ * step with getSettingErrors() empty, applyConfiguration checks the login, stores the credentials
+ * and interval, reconciles the configured host list and queues a link for each enabled unit before
+ * starting discovery. Discovery runs on a timer and on demand, and turns each found unit into a new or
  * updated Unit. Linking goes through linkUnit, which reads the shared credentials and interval and
  * skips units whose link settings are unchanged. Dispose sets a flag that makes later link and
  * discovery calls return early.
@@ -78,7 +78,7 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
         } //Dispose
 
         private List<Unit> snapshotUnits() {
-            onConsole?.Invoke("Platform.hdo");
+            onConsole?.Invoke("Platform.snapshotUnits");
             lock ( unitsById ) {
                 return unitsById.Values.ToList();
             }
@@ -100,43 +100,43 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
         } //handleDebug
 
         private void configurePlatform() {
-            onConsole?.Invoke("Platform.jte");
+            onConsole?.Invoke("Platform.configurePlatform");
             beginPlatform();
-            _ = jsg().addString("Devices to Show", "Devices appear as Power devices", "192.168.80.200;192.168.80.201");
-            _ = jsg().addString("Username", "Login identifier", string.Empty);
-            _ = jsg().addString("Password", "Login password", string.Empty);
-            jsg().errorsOn("Login failed", "Username", "Password");
-            _ = jsg().addPollingSeconds(30, 30, 3600, "Polling seconds");
-            _ = jsg().addNativePower();
+            getSettings().addString("Devices to Show", "Devices appear as Power devices", "192.168.80.200;192.168.80.201");
+            getSettings().addString("Username", "Login identifier", string.Empty);
+            getSettings().addString("Password", "Login password", string.Empty);
+            getSettings().errorsOn("Login failed", "Username", "Password");
+            getSettings().addPollingSeconds(30, 30, 3600, "Polling seconds");
+            getSettings().addNativePower();
             endPlatform();
         }// configurePlatform
 
         private void applyConfiguration(DataDrivenConfigurationController.ApplyConfigurationAction action, string step) {
-            onConsole?.Invoke($"{majorVersion}.Platform.hdo a={action} b={step}");
+            onConsole?.Invoke($"{majorVersion}.Platform.applyConfiguration action={action} step={step}");
 
-            // Only a link step with jsh() empty does work; other actions and steps just log.
-            if ( isLinkStep(action, step) && jsh().Count == 0 ) {
-                string username = jsg().getString("Username")?.Trim() ?? string.Empty;
-                string password = jsg().getString("Password") ?? string.Empty;
-                List<(string Key, int Value, bool https)> configured = parseHosts(jsg().getString("Devices to Show") ?? string.Empty);
+            // Only a link step with getSettingErrors() empty does work; other actions and steps just log.
+            if ( isLinkStep(action, step) && getSettingErrors().Count == 0 ) {
+                string username = getSettings().getString("Username")?.Trim() ?? string.Empty;
+                string password = getSettings().getString("Password") ?? string.Empty;
+                List<(string host, int port, bool https)> configured = parseHosts(getSettings().getString("Devices to Show") ?? string.Empty);
 
                 // Early credential validation: probe the first configured unit before linking.
-                (string Key, int Value, bool https) target = configured.Count > 0
+                (string host, int port, bool https) target = configured.Count > 0
                     ? configured[0]
                     : snapshotUnits().Where(u => !u.discovered).Select(u => (u.address, u.port, u.useHttps)).FirstOrDefault();
                 // The target is the first configured host or, when the list is empty, the first
-                // manually added unit; with neither, it is the default entry whose Key is null, and
+                // manually added unit; with neither, it is the default entry whose host is null, and
                 // the check is skipped. A failed check returns before the credentials change, so
                 // nothing is linked with them.
                 loginProbe.useHttps = target.https;
-                if ( target.Key != null && loginProbe.checkLogin(target.Key, username, password, target.Value) == false ) {
-                    CPLLCIO.invalidUsernamePassword(jsh(), jsg());
+                if ( target.host != null && loginProbe.checkLogin(target.host, username, password, target.port) == false ) {
+                    CPLLCIO.invalidUsernamePassword(getSettingErrors(), getSettings());
                     return;
                 }
 
                 // The interval and credentials are stored before any linking, because linkUnit
                 // reads both and returns at once while credentials is null.
-                pollSeconds = jsg().getPollingSeconds();
+                pollSeconds = getSettings().getPollingSeconds();
                 credentials = new string[] {
                     username,
                     password
@@ -145,8 +145,8 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
                 // already present, so only new hosts create units.
                 updateConfigured(configured);
 
-                foreach ( (string Key, int Value, bool https) host in configured )
-                    addUnit(host.Key, host.Value, null, false, host.https);
+                foreach ( (string host, int port, bool https) entry in configured )
+                    addUnit(entry.host, entry.port, null, false, entry.https);
 
                 onEnd();
 
@@ -159,13 +159,13 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
             }
         } //applyConfiguration
 
-        private void updateConfigured(List<(string Key, int Value, bool https)> hosts) {
-            onConsole?.Invoke($"{majorVersion}.Platform.hdo b.Count={hosts.Count}");
+        private void updateConfigured(List<(string host, int port, bool https)> hosts) {
+            onConsole?.Invoke($"{majorVersion}.Platform.updateConfigured hosts.Count={hosts.Count}");
             // Only manually added units are reconciled; discovered units stay as they are.
             foreach ( Unit unit in snapshotUnits().Where(u => !u.discovered) ) {
-                if ( hosts.Any(h => h.Key == unit.address) ) {
-                    (string Key, int Value, bool https) entry = hosts.First(h => h.Key == unit.address);
-                    int port = entry.Value;
+                if ( hosts.Any(h => h.host == unit.address) ) {
+                    (string host, int port, bool https) entry = hosts.First(h => h.host == unit.address);
+                    int port = entry.port;
                     bool https = entry.https;
                     // Clearing linkKey forces the next linkUnit to relink; it is cleared only when
                     // the port or scheme differs or the unit was disabled, so an unchanged host
@@ -191,9 +191,9 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
             }
         }
 
-        private List<(string Key, int Value, bool https)> parseHosts(string list) {
-            onConsole?.Invoke("Platform.hdo b=" + list);
-            List<(string Key, int Value, bool https)> hosts = new List<(string Key, int Value, bool https)>();
+        private List<(string host, int port, bool https)> parseHosts(string list) {
+            onConsole?.Invoke("Platform.parseHosts list=" + list);
+            List<(string host, int port, bool https)> hosts = new List<(string host, int port, bool https)>();
             foreach ( string entry in list.Split(new char[] {
                 ',',
                 ';',
@@ -219,7 +219,7 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
         }
 
         private Unit addUnit(string host, int port, string id, bool discovered, bool useHttps) {
-            onConsole?.Invoke($"{majorVersion}.Platform.hdo b={host} d={port} e={id} g={discovered}");
+            onConsole?.Invoke($"{majorVersion}.Platform.addUnit host={host} port={port} id={id} discovered={discovered}");
             try {
                 // Without an id, one is built from the host with dots and colons replaced, e.g.
                 // host unit.a gives _dev_unit_a.
@@ -271,14 +271,14 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
                 return unit;
 
             } catch ( Exception ex ) {
-                onException("Platform.hdo", ex);
+                onException("Platform.addUnit", ex);
             }
 
             return null;
         } //addUnit
 
         private void startPolling() {
-            onConsole?.Invoke("Platform.hdp");
+            onConsole?.Invoke("Platform.startPolling");
             try {
                 // The timer is created once; later applies only queue an extra discovery pass at
                 // once.
@@ -292,12 +292,12 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
                 }
                 ThreadPool.QueueUserWorkItem(pollNow);
             } catch ( Exception ex ) {
-                onException("Platform.hdp", ex);
+                onException("Platform.startPolling", ex);
             }
         }
 
         private void discoverUnits() {
-            onConsole?.Invoke("Platform.hdq");
+            onConsole?.Invoke("Platform.discoverUnits");
             // If a pass is already running, this one returns; that return is outside the try, so
             // it does not reset the running pass's flag.
             if ( Interlocked.Exchange(ref discovering, 1) == 1 )
@@ -330,16 +330,16 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
                     onFound(found);
                 }
             } catch ( Exception ex ) {
-                onException("Platform.hdq", ex);
+                onException("Platform.discoverUnits", ex);
             } finally {
                 // Reset in finally, so returns and exceptions inside the pass free the flag for
                 // the next one.
-                _ = Interlocked.Exchange(ref discovering, 0);
+                Interlocked.Exchange(ref discovering, 0);
             }
         }
 
         private void onFound(MibeTecFound found) {
-            onConsole?.Invoke($"{majorVersion}.Platform.hdo b={found}");
+            onConsole?.Invoke($"{majorVersion}.Platform.onFound found={found}");
             try {
                 // Separators are dropped, so colon and dash forms of one MAC give the same id;
                 // without a MAC the id comes from the address with dots replaced.
@@ -360,7 +360,7 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
                     if ( unit != null )
                         unit.discovered = true;
                     else
-                        _ = unitsById.TryGetValue(id, out unit);
+                        unitsById.TryGetValue(id, out unit);
                 }
                 if ( unit == null ) {
                     // A new unit gets the address-based id instead of the MAC id when
@@ -375,7 +375,7 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
                     // record and clears linkKey, so linkUnit relinks with the new values.
                     bool mismatch = unit.address != found.Address || unit.port != found.Port || unit.useHttps != found.Https || !unit.enabled;
                     if ( mismatch ) {
-                        onConsole?.Invoke($"{majorVersion}.Platform.hdo UPDATE MISMATCH {unit.id} host={unit.address} port={unit.port} enabled={unit.enabled}");
+                        onConsole?.Invoke($"{majorVersion}.Platform.onFound UPDATE MISMATCH {unit.id} host={unit.address} port={unit.port} enabled={unit.enabled}");
                         unit.port = found.Port;
                         unit.useHttps = found.Https;
                         unit.address = found.Address;
@@ -388,7 +388,7 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
                     linkUnit(unit);
 
             } catch ( Exception ex ) {
-                onException("Platform.hdo", ex);
+                onException("Platform.onFound", ex);
             }
         }
 
@@ -398,7 +398,7 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
         }
 
         private void linkUnit(Unit unit) {
-            onConsole?.Invoke("Platform.hdo d.Address=" + unit.address);
+            onConsole?.Invoke("Platform.linkUnit address=" + unit.address);
             try {
                 // Runs under the unit's lock, so links to one unit happen one at a time and never
                 // overlap updateConfigured disposing it.
@@ -427,7 +427,7 @@ namespace SOLNOTEC.SDK.MibeTec.Platform {
                         unit.device.Dispose();
                 }
             } catch ( Exception ex ) {
-                onException("Platform.hdo", ex);
+                onException("Platform.linkUnit", ex);
             }
         }
 
