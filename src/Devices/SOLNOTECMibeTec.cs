@@ -62,8 +62,8 @@ namespace SOLNOTEC.Devices
         private readonly object _httpLock = new object();
         private Dictionary<int, MibeTecOutlet> _outlets = new Dictionary<int, MibeTecOutlet>();
         /// <summary>
-        /// Written in pairs by setOutlet and removed in pairs by nSetOutlets, so each key in
-        /// _outletOverrideUntil has a value here, which nSetOutlets relies on when it reads
+        /// Written in pairs by setOutlet and removed in pairs by SetOutlets, so each key in
+        /// _outletOverrideUntil has a value here, which SetOutlets relies on when it reads
         /// _outletOverride[index].
         /// </summary>
         private Dictionary<int, bool> _outletOverride = new Dictionary<int, bool>();
@@ -71,7 +71,7 @@ namespace SOLNOTEC.Devices
         private string mUser = string.Empty;
         private string mPassword = string.Empty;
         /// <summary>
-        /// The failure code nSetRest last reported, so a repeated failure is reported only once.
+        /// The failure code ReportFailure last reported, so a repeated failure is reported only once.
         /// Link and each successful probe clear it.
         /// </summary>
         private volatile string _lastReason = string.Empty;
@@ -81,15 +81,15 @@ namespace SOLNOTEC.Devices
         public SOLNOTECMibeTec() { }
 
         /// <summary>
-        /// Used only by nSetIdentity.
+        /// Used only by SetIdentity.
         /// </summary>
-        private void mSetName(string value) { Name = value; }
-        private void nSetVoltage(double? value) { Voltage = value; }
-        private void oSetCurrent(double? value) { Current = value; }
-        private void pSetPower(double? value) { Power = value; }
-        private void qSetEnergy(double? value) { Energy = value; }
-        private void rSetTemperature(double? value) { Temperature = value; }
-        private void oSetTemperatureUnits(string value) { TemperatureUnits = value; }
+        private void SetName(string value) { Name = value; }
+        private void SetVoltage(double? value) { Voltage = value; }
+        private void SetCurrent(double? value) { Current = value; }
+        private void SetPower(double? value) { Power = value; }
+        private void SetEnergy(double? value) { Energy = value; }
+        private void SetTemperature(double? value) { Temperature = value; }
+        private void SetTemperatureUnits(string value) { TemperatureUnits = value; }
 
         // Bumped on every Link and Dispose, always under _lock. A transfer that finishes after the
         // session it belonged to ended must neither raise a device event nor arm the next session's state.
@@ -138,17 +138,17 @@ namespace SOLNOTEC.Devices
                 // The generation captured here is what every probe and write of this session
                 // compares against. _outlets becomes a new empty dictionary, so the previous
                 // unit's outlet numbers do not carry over.
-                lock (_lock) { mGeneration++; generation = mGeneration;  _outlets = new Dictionary<int, MibeTecOutlet>(); _http?.Dispose(); _http = nSetHttp(Address, HttpPort, mUser, mPassword, timeoutSeconds); }
+                lock (_lock) { mGeneration++; generation = mGeneration;  _outlets = new Dictionary<int, MibeTecOutlet>(); _http?.Dispose(); _http = CreateHttp(Address, HttpPort, mUser, mPassword, timeoutSeconds); }
                 if (Address == string.Empty) { onInvalidIP?.Invoke(); return false; }
                 if (mUser == string.Empty) { onInvalidLogin?.Invoke(); return false; }
                 onBegin?.Invoke();
                 bool linked;
                 string reason;
                 // onEnd runs in finally so that each onBegin has a matching onEnd.
-                try { linked = nSetProbe(generation, out reason); }
+                try { linked = Probe(generation, out reason); }
                 finally { onEnd?.Invoke(); }
-                // Reports the failure reason once through nSetRest.
-                if (!linked) { nSetRest(generation, reason); }
+                // Reports the failure reason once through ReportFailure.
+                if (!linked) { ReportFailure(generation, reason); }
                 lock (_lock)
                 {
                     // A Dispose that raced with the network call has already been and gone: discard
@@ -172,15 +172,15 @@ namespace SOLNOTEC.Devices
         public bool? checkLogin(string host, string username, string password, int port = 0)
         {
             onConsole?.Invoke("SOLNOTECMibeTec checkLogin.  host = " + host + "  port = " + port + "  account = " + username);
-            try { return nLogin(host, username, password, port, out _); }
+            try { return Login(host, username, password, port, out _); }
             catch (Exception e) { onException?.Invoke("SOLNOTECMibeTec checkLogin", e); }
             return null;
         }
 
         /// <summary>Shared login check; the parsed status body is handed back as well.</summary>
-        internal bool? nLogin(string host, string username, string password, int port, out JObject status)
+        internal bool? Login(string host, string username, string password, int port, out JObject status)
         {
-            onConsole?.Invoke("SOLNOTECMibeTec checkLogin.nLogin  host = " + host + "  port = " + port + "  account = " + username);
+            onConsole?.Invoke("SOLNOTECMibeTec Login  host = " + host + "  port = " + port + "  account = " + username);
             status = null;
             string h = host?.Trim() ?? string.Empty;
             string u = username?.Trim() ?? string.Empty;
@@ -189,13 +189,13 @@ namespace SOLNOTEC.Devices
 
             // Port 0 falls back to HttpPort. The using block disposes this client, which the
             // session never shares.
-            using (var http = nSetHttp(h, port > 0 ? port : HttpPort, u, password ?? string.Empty, checkSeconds))
+            using (var http = CreateHttp(h, port > 0 ? port : HttpPort, u, password ?? string.Empty, checkSeconds))
             {
                 string text = http.getString("/api/status", 1);
-                onConsole?.Invoke("SOLNOTECMibeTec nLogin answered = " + (http.Answered ? "HTTP " + http.Status : http.NoAnswerReason));
+                onConsole?.Invoke("SOLNOTECMibeTec Login answered = " + (http.Answered ? "HTTP " + http.Status : http.NoAnswerReason));
                 if (http.Outcome == HttpOutcome.Refused) { return false; }
                 status = http.Succeeded ? SOLNOTECJson.obj(SOLNOTECJson.parse(text)) : null;
-                return status == null ? null : (bool?)true;
+                return status == null ? null : true;
             }
         }
         /// <summary>
@@ -209,10 +209,10 @@ namespace SOLNOTEC.Devices
             string reason;
             int generation = mGeneration;
             var polling = _polling;
-            bool ok = nSetProbe(generation, out reason);
+            bool ok = Probe(generation, out reason);
             if (generation != mGeneration) { return; }
             if (ok) { polling?.Succeeded(); }
-            else { nSetRest(generation, reason); polling?.Failed(); }
+            else { ReportFailure(generation, reason); polling?.Failed(); }
         }
         public void Refresh() { onConsole?.Invoke("SOLNOTECMibeTec Refresh"); pollingUpdate(); }
         /// <summary>
@@ -234,9 +234,9 @@ namespace SOLNOTEC.Devices
             {
                 // Set before anything else, so a poll still in flight discards its answer.
                 _close = true;
-                // Runs before isLinked is cleared, because nSetTrigger announces nothing once the
+                // Runs before isLinked is cleared, because RaiseUpdates announces nothing once the
                 // link is down. This way the consumer still sees its outlets become unavailable.
-                if (isLinked) { nSetAvailability(false); }
+                if (isLinked) { SetAvailability(false); }
                 lock (_lock)
                 {
                     mGeneration++;  // see _lock
@@ -278,7 +278,7 @@ namespace SOLNOTEC.Devices
                 bool written; string reason;
                 // Trimming slashes builds the path from the outlet's ApiId; for example an ApiId
                 // of "/5/" with on gives "5/on".
-                written = nSetRequest(target.ApiId.Trim('/') + "/" + (on ? "on" : "off"), out reason);
+                written = PostCommand(target.ApiId.Trim('/') + "/" + (on ? "on" : "off"), out reason);
                 if (generation != mGeneration) { return; }
                 if (written)
                 {
@@ -288,7 +288,7 @@ namespace SOLNOTEC.Devices
                         // so a write that completed after it must not touch the next session's state.
                         if (generation != mGeneration) { return; }
                         _outletOverride[outlet] = on;
-                        // Held over nSetOutlets' merge for a while, not indefinitely.
+                        // Held over SetOutlets' merge for a while, not indefinitely.
                         _outletOverrideUntil[outlet] = DateTime.UtcNow.AddSeconds(10);
                         // The result decides whether onUpdate is raised, outside the lock, a few
                         // lines below.
@@ -298,15 +298,15 @@ namespace SOLNOTEC.Devices
                 // No override is recorded on rejection. Asking for an immediate poll makes the
                 // outlet show the state the unit really has.
                 if (!written) { onError?.Invoke("SOLNOTECMibeTec " + Address + " outlet " + outlet + " " + (on ? "on" : "off") + " was not accepted: " + reason); _polling?.PollNow(); return; }
-                // Raised after _lock is released, as nSetTrigger requires.
-                if (trigger) { nSetTrigger(new List<MibeTecOutlet> { target }); }
+                // Raised after _lock is released, as RaiseUpdates requires.
+                if (trigger) { RaiseUpdates(new List<MibeTecOutlet> { target }); }
                 lock (_lock)
                 {
                     if (_close || generation != mGeneration) { return; }
                     _commandVerify?.Dispose();
                     // Replaces any verify timer still pending, so only the latest command's check
-                    // runs. The timer's callback is override_Switching.
-                    _commandVerify = new SOLNOTECTimer(override_Switching, 12, false, false);
+                    // runs. The timer's callback is VerifyCommand.
+                    _commandVerify = new SOLNOTECTimer(VerifyCommand, 12, false, false);
                     _commandVerify.onConsole = onConsole;
                     _commandVerify.onException = onException;
                 }
@@ -317,12 +317,12 @@ namespace SOLNOTEC.Devices
             }
         }
         /// <summary>
-        /// Only requests an early poll. The override stays until nSetOutlets sees its deadline
+        /// Only requests an early poll. The override stays until SetOutlets sees its deadline
         /// pass.
         /// </summary>
-        private void override_Switching()
+        private void VerifyCommand()
         {
-            onConsole?.Invoke("SOLNOTECMibeTec override_Switching");
+            onConsole?.Invoke("SOLNOTECMibeTec VerifyCommand");
             _polling?.PollNow();
         }
         /// <summary>
@@ -331,9 +331,9 @@ namespace SOLNOTEC.Devices
         /// account message, another refused status, another failed status, or the body the unit
         /// sent back.
         /// </summary>
-        private bool nSetRequest(string path, out string reason)
+        private bool PostCommand(string path, out string reason)
         {
-            onConsole?.Invoke("SOLNOTECMibeTec nSetRequest  path = " + path);
+            onConsole?.Invoke("SOLNOTECMibeTec PostCommand  path = " + path);
             reason = string.Empty;
             lock (_httpLock)
             {
@@ -350,9 +350,9 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>Port 443, or useHttps, selects TLS; the standard port is left out of the URL.</summary>
-        private SOLNOTECHttp nSetHttp(string host, int port, string username, string password, int seconds)
+        private SOLNOTECHttp CreateHttp(string host, int port, string username, string password, int seconds)
         {
-            onConsole?.Invoke("SOLNOTECMibeTec nSetHttp  host = " + host + "  port = " + port);
+            onConsole?.Invoke("SOLNOTECMibeTec CreateHttp  host = " + host + "  port = " + port);
             bool tls = useHttps || port == 443;
             int standard = tls ? 443 : 80;
             var http = new SOLNOTECHttp(false, true) { onConsole = onConsole, onException = onException };
@@ -362,26 +362,26 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>
-        /// Turns nSetProbe's short codes into sentences. Other reasons, such as "HTTP 500", pass
+        /// Turns Probe's short codes into sentences. Other reasons, such as "HTTP 500", pass
         /// through unchanged.
         /// </summary>
-        private static string ins(string s) { switch (s) { case "noanswer": return "nothing answered the address"; case "badlogin": return "that account is not accepted"; case "notfound": return "it does not speak the /api this class needs"; case "outlets": return "it reports no outlets"; } return s; }
+        private static string DescribeReason(string s) { switch (s) { case "noanswer": return "nothing answered the address"; case "badlogin": return "that account is not accepted"; case "notfound": return "it does not speak the /api this class needs"; case "outlets": return "it reports no outlets"; } return s; }
 
         /// <summary>Remember why this network entry cannot be used, and say so once.</summary>
-        private void nSetRest(int generation, string reason)
+        private void ReportFailure(int generation, string reason)
         {
-            onConsole?.Invoke("SOLNOTECMibeTec nSetRest  reason = " + reason + "  last = " + _lastReason + ".");
+            onConsole?.Invoke("SOLNOTECMibeTec ReportFailure  reason = " + reason + "  last = " + _lastReason + ".");
             if (generation != mGeneration || string.IsNullOrEmpty(reason) || reason == _lastReason) { return; }
             _lastReason = reason;
             if (reason == "badlogin") { onInvalidLogin?.Invoke(); return; }
-            if (reason != "noanswer") { onError?.Invoke("Surge " + Address + " did not answer: " + ins(reason)); return; }
+            if (reason != "noanswer") { onError?.Invoke("Surge " + Address + " did not answer: " + DescribeReason(reason)); return; }
             if (!isLinked) { onInvalidIP?.Invoke(); }
         }
 
         /// <summary>Read the unit, remember what it said, then try to become a device.</summary>
-        private bool nSetProbe(int generation, out string reason)
+        private bool Probe(int generation, out string reason)
         {
-            onConsole?.Invoke("SOLNOTECMibeTec nSetProbe  generation = " + generation.ToString());
+            onConsole?.Invoke("SOLNOTECMibeTec Probe  generation = " + generation.ToString());
             reason = string.Empty;
             try
             {
@@ -402,13 +402,13 @@ namespace SOLNOTEC.Devices
                 // An answer that succeeds but is not a JSON object counts as "notfound".
                 if (reason == string.Empty && body == null) { reason = "notfound"; }
                 // Each failure marks the unit offline and its available outlets unavailable.
-                if (reason != string.Empty) { nSetAvailability(false); return false; }
-                nSetIdentity(body);
-                if (!nSetOutlets(generation, body))
+                if (reason != string.Empty) { SetAvailability(false); return false; }
+                SetIdentity(body);
+                if (!SetOutlets(generation, body))
                 {
                     if (generation != mGeneration) { return false; }
                     reason = "outlets";
-                    nSetAvailability(false);
+                    SetAvailability(false);
                     return false;
                 }
                 // Checked again because a Dispose during the merge must stop the link from coming
@@ -416,15 +416,15 @@ namespace SOLNOTEC.Devices
                 if (_close || generation != mGeneration) { return false; }
                 _lastReason = string.Empty;
                 // Before the first link, isLinked is false, so this marks outlets available
-                // without announcing them, and nSetBegin then announces all of them.
-                nSetAvailability(true);
-                if (!isLinked) { nSetBegin(generation); }
+                // without announcing them, and BeginLink then announces all of them.
+                SetAvailability(true);
+                if (!isLinked) { BeginLink(generation); }
                 onStatus?.Invoke(this);
                 return true;
             }
             catch (Exception e)
             {
-                onException?.Invoke("SOLNOTECMibeTec nSetProbe", e);
+                onException?.Invoke("SOLNOTECMibeTec Probe", e);
             }
             return false;
         }
@@ -432,9 +432,9 @@ namespace SOLNOTEC.Devices
         /// Each field keeps its previous value when the answer leaves it out. MAC takes the whole
         /// interfaces[0] token, and voltage falls back to input_voltage when voltage is missing.
         /// </summary>
-        private void nSetIdentity(JObject r)
+        private void SetIdentity(JObject r)
         {
-            onConsole?.Invoke("SOLNOTECMibeTec nSetIdentity");
+            onConsole?.Invoke("SOLNOTECMibeTec SetIdentity");
             JObject location = SOLNOTECJson.obj(SOLNOTECJson.@get(r, "devices", "0"));
             JObject environment = SOLNOTECJson.obj(SOLNOTECJson.@get(location, "environment"));
             JToken lists = SOLNOTECJson.@get(r, "interfaces", "0");
@@ -443,16 +443,16 @@ namespace SOLNOTEC.Devices
             SerialNumber = SOLNOTECJson.text(SOLNOTECJson.@get(r, "serial_number"), SerialNumber, true);
             FirmwareVersion = SOLNOTECJson.text(SOLNOTECJson.@get(r, "firmware_version"), FirmwareVersion, true);
             MAC = SOLNOTECJson.text(lists, MAC, true);
-            mSetName(SOLNOTECJson.text(SOLNOTECJson.@get(location, "name"), Name, true));
-            if (units != string.Empty) { oSetTemperatureUnits(units); }
+            SetName(SOLNOTECJson.text(SOLNOTECJson.@get(location, "name"), Name, true));
+            if (units != string.Empty) { SetTemperatureUnits(units); }
             if (environment != null)
             {
                 double? e = SOLNOTECJson.number(SOLNOTECJson.@get(environment, "voltage"), false);
-                nSetVoltage(e.HasValue ? e : SOLNOTECJson.number(SOLNOTECJson.@get(environment, "input_voltage"), false));
-                oSetCurrent(SOLNOTECJson.number(SOLNOTECJson.@get(environment, "amps"), false));
-                pSetPower(SOLNOTECJson.number(SOLNOTECJson.@get(environment, "power"), false));
-                qSetEnergy(SOLNOTECJson.number(SOLNOTECJson.@get(environment, "energy"), false));
-                rSetTemperature(SOLNOTECJson.number(SOLNOTECJson.@get(environment, "temperature"), false));
+                SetVoltage(e.HasValue ? e : SOLNOTECJson.number(SOLNOTECJson.@get(environment, "input_voltage"), false));
+                SetCurrent(SOLNOTECJson.number(SOLNOTECJson.@get(environment, "amps"), false));
+                SetPower(SOLNOTECJson.number(SOLNOTECJson.@get(environment, "power"), false));
+                SetEnergy(SOLNOTECJson.number(SOLNOTECJson.@get(environment, "energy"), false));
+                SetTemperature(SOLNOTECJson.number(SOLNOTECJson.@get(environment, "temperature"), false));
             }
             onConsole?.Invoke("SOLNOTECMibeTec " + Model + " \"" + Name + "\"  firmware " + FirmwareVersion + "  /  " + MAC + "  /  "
                 + (Voltage.HasValue ? Voltage.Value.ToString(CultureInfo.InvariantCulture) : null) + " V  "
@@ -460,9 +460,9 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>Merge the outlets of one answer.  Returns false when the answer names none.</summary>
-        private bool nSetOutlets(int generation, JObject r)
+        private bool SetOutlets(int generation, JObject r)
         {
-            onConsole?.Invoke("SOLNOTECMibeTec nSetOutlets");
+            onConsole?.Invoke("SOLNOTECMibeTec SetOutlets");
             List<JObject> entities = new List<JObject>();
             int i;
             JArray devices = SOLNOTECJson.array(SOLNOTECJson.@get(r, "devices"));
@@ -523,21 +523,21 @@ namespace SOLNOTEC.Devices
                 // above it unavailable and announces it.
                 _outletCount = entities.Count;
                 // An outlet above the count can only be after an entity went away.
-                foreach (MibeTecOutlet i2 in _outlets.Where(a => a.Key > _outletCount && a.Value.isAvailable).Select(a => a.Value)) { onConsole?.Invoke("SOLNOTECMibeTec outlet " + i2.Number + " is no longer reported"); i2.isAvailable = false; changed.Add(i2); }
+                foreach (MibeTecOutlet surplus in _outlets.Where(a => a.Key > _outletCount && a.Value.isAvailable).Select(a => a.Value)) { onConsole?.Invoke("SOLNOTECMibeTec outlet " + surplus.Number + " is no longer reported"); surplus.isAvailable = false; changed.Add(surplus); }
             }
-            // New outlets are announced here only once the link is up; before that nSetBegin
+            // New outlets are announced here only once the link is up; before that BeginLink
             // announces them. Removing added from changed keeps a new outlet from getting both
             // onAdd and onUpdate in one pass.
             if (isLinked) { foreach (MibeTecOutlet o in added) { onAdd?.Invoke(o); } }
-            nSetTrigger(changed.Except(added).ToList());
+            RaiseUpdates(changed.Except(added).ToList());
             // False when no entities were found, even though the surplus outlets were still marked
             // unavailable above.
             return entities.Count > 0;
         }
         /// <summary>Marks the link up once and announces every outlet it has.</summary>
-        private void nSetBegin(int generation)
+        private void BeginLink(int generation)
         {
-            onConsole?.Invoke("SOLNOTECMibeTec nSetBegin  Name = " + Name + "  Model = " + Model + "  count = " + _outlets.Count.ToString());
+            onConsole?.Invoke("SOLNOTECMibeTec BeginLink  Name = " + Name + "  Model = " + Model + "  count = " + _outlets.Count.ToString());
             List<MibeTecOutlet> outlets;
             lock (_lock)
             {
@@ -548,17 +548,17 @@ namespace SOLNOTEC.Devices
             foreach (MibeTecOutlet o in outlets) { onAdd?.Invoke(o); }
         }
         /// <summary>Call with the lock released.</summary>
-        private void nSetTrigger(List<MibeTecOutlet> rows)
+        private void RaiseUpdates(List<MibeTecOutlet> rows)
         {
-            onConsole?.Invoke("SOLNOTECMibeTec nSetTrigger  rows = " + rows.Count.ToString() + "  isLinked = " + isLinked.ToString());
+            onConsole?.Invoke("SOLNOTECMibeTec RaiseUpdates  rows = " + rows.Count.ToString() + "  isLinked = " + isLinked.ToString());
             if (!isLinked) { return; }
             foreach (MibeTecOutlet r in rows) { onUpdate?.Invoke(r); }
         }
 
         /// <summary>Link up, or off.  The outlets that change with it are announced with the lock released.</summary>
-        private void nSetAvailability(bool up)
+        private void SetAvailability(bool up)
         {
-            onConsole?.Invoke("SOLNOTECMibeTec nSetAvailability  up = " + up.ToString());
+            onConsole?.Invoke("SOLNOTECMibeTec SetAvailability  up = " + up.ToString());
             isOnline = up;
             List<MibeTecOutlet> affected;
             lock (_lock)
@@ -566,7 +566,7 @@ namespace SOLNOTEC.Devices
                 affected = _outlets.Values.Where(o => o.isAvailable != up && (!up || o.Number <= _outletCount)).ToList();
             }
             foreach (MibeTecOutlet o in affected) { o.isAvailable = up; }
-            nSetTrigger(affected);
+            RaiseUpdates(affected);
         }
     }
 }

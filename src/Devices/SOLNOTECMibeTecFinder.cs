@@ -114,14 +114,14 @@ namespace SOLNOTEC.Devices
             
             onConsole?.Invoke (c.sn ( 1257632311 ) + string.Join (c.sn ( 1257628208 ) , services));
 
-            List<SOLNOTECMdnsService> services2 = new List<SOLNOTECMdnsService> ();
+            List<SOLNOTECMdnsService> records = new List<SOLNOTECMdnsService> ();
 
             // Hosts are handled eight at a time, and each batch is joined before the next starts:
             // 20 hosts run as batches of 8, 8 and 4, so at most eight ConfigService calls run at
             // once.
             for (int i = 0; i < services.Count; i += 8)
             {
-                List<Thread>  threads = services.Skip (i).Take (8).Select (h => new Thread (delegate () { SOLNOTECMdnsService  cfg = ConfigService (h); if (cfg != null) { lock (services2) { services2.Add (cfg); } } })).ToList ();
+                List<Thread>  threads = services.Skip (i).Take (8).Select (h => new Thread (delegate () { SOLNOTECMdnsService  cfg = ConfigService (h); if (cfg != null) { lock (records) { records.Add (cfg); } } })).ToList ();
 
                 foreach (Thread j in threads)
                 {
@@ -141,29 +141,29 @@ namespace SOLNOTEC.Devices
             // unit yield one MibeTecFound.
             Dictionary<string , MibeTecFound>  byIP = new Dictionary<string , MibeTecFound> (StringComparer.OrdinalIgnoreCase);
 
-            lock (services2)
+            lock (records)
             {
-                foreach (SOLNOTECMdnsService f in services2.Where (MibeTecOnly))
+                foreach (SOLNOTECMdnsService f in records.Where (MibeTecOnly))
                 {
                     if (string.IsNullOrEmpty (f.Address))
                     {
                         continue;
                     }
 
-                    MibeTecFound  found2;
+                    MibeTecFound  entry;
 
-                    if (!byIP.TryGetValue (f.Address , out found2))
+                    if (!byIP.TryGetValue (f.Address , out entry))
                     {
-                        found2 = byIP [f.Address] = new MibeTecFound { Address = f.Address };
+                        entry = byIP [f.Address] = new MibeTecFound { Address = f.Address };
                     }
 
                     // Only the first record that yields a name sets Hostname. The host with the
                     // fixed suffix stripped by PTRHost is preferred, then the record's Name when
                     // it starts with the fixed prefix; otherwise it stays empty for a later record
                     // to fill.
-                    if (found2.Hostname == string.Empty)
+                    if (entry.Hostname == string.Empty)
                     {
-                        found2.Hostname = PTRHost (f.Host) != string.Empty ? PTRHost (f.Host) : (f.Name ?? string.Empty).StartsWith (c.sn ( 1257632276 ) , StringComparison.OrdinalIgnoreCase) ? f.Name : string.Empty ;
+                        entry.Hostname = PTRHost (f.Host) != string.Empty ? PTRHost (f.Host) : (f.Name ?? string.Empty).StartsWith (c.sn ( 1257632276 ) , StringComparison.OrdinalIgnoreCase) ? f.Name : string.Empty ;
                     }
 
                     bool  https = f.Service.StartsWith (c.sn ( 1257632358 ) , StringComparison.OrdinalIgnoreCase);
@@ -174,10 +174,10 @@ namespace SOLNOTEC.Devices
                         // the port while no HTTPS record has been merged, and its port 80 is
                         // stored as 0. Example: other:80 then HTTPS:443 ends as 443 with Https
                         // true, while HTTPS:443 then other:8080 stays 443.
-                        if (https || !found2.Https)
+                        if (https || !entry.Https)
                         {
-                            found2.Port  = (f.Port == 80 && !https) ? 0 : f.Port;
-                            found2.Https = https;
+                            entry.Port  = (f.Port == 80 && !https) ? 0 : f.Port;
+                            entry.Https = https;
                         }
                     }
                 }
@@ -215,14 +215,14 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke (string.Format ( c.sn ( 1257632438 ) , f.Address, f.Port)); 
             try
             {
-                SOLNOTECMibeTec  square = new SOLNOTECMibeTec { checkSeconds = checkSeconds, useHttps = f.Https };
+                SOLNOTECMibeTec  unit = new SOLNOTECMibeTec { checkSeconds = checkSeconds, useHttps = f.Https };
 
-                square.setConsole (onConsole);
-                square.onException = onException;
+                unit.setConsole (onConsole);
+                unit.onException = onException;
 
-                bool? ok = square.nLogin (f.Address , username , password , f.Port , out JObject  status);
+                bool? ok = unit.Login (f.Address , username , password , f.Port , out JObject  status);
 
-                square.Dispose ();
+                unit.Dispose ();
 
                 // Only false counts as a refusal, and null goes on to the status check. A refused
                 // candidate is kept only when its host name starts with the fixed prefix; it comes
