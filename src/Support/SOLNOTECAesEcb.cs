@@ -46,7 +46,7 @@ namespace SOLNOTEC.Support {
         } //encryptor
 
         private static byte[] process(byte[] key, byte[] data, int offset, int count, bool encrypting, bool padding) {
-            onConsole?.Invoke($"SOLNOTECAesEcb.hff count={count} offset={offset} encrypt={encrypting} padding={padding}");
+            onConsole?.Invoke($"SOLNOTECAesEcb.process count={count} offset={offset} encrypt={encrypting} padding={padding}");
             using ( Aes aes = Aes.Create() ) {
                 aes.Mode = CipherMode.ECB;
                 // With PKCS7, a 20-byte input encrypts to 32 bytes, the last 12 added bytes each

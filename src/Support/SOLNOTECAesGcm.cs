@@ -175,28 +175,28 @@ namespace SOLNOTEC.Support {
 
         // SP 800-38D 6.3 multiplication in GF(2^128), bit 0 = MSB of the first word.
         private static void multiply(ref ulong high, ref ulong low, ulong keyHigh, ulong keyLow) {
-            ulong res1 = 0, res2 = 0;
-            ulong vv1, vv2;
+            ulong productHigh = 0, productLow = 0;
+            ulong shiftedHigh, shiftedLow;
             int i;
-            vv1 = keyHigh;
-            vv2 = keyLow;
+            shiftedHigh = keyHigh;
+            shiftedLow = keyLow;
             for ( i = 0; i < 128; i++ ) {
                 // Bits of the running value are read from the most significant bit of high down to
                 // the least significant bit of low; each set bit adds the current shifted key.
                 if ( (i < 64 ? (high >> (63 - i)) & 1 : (low >> (127 - i)) & 1) == 1 ) {
-                    res1 ^= vv1;
-                    res2 ^= vv2;
+                    productHigh ^= shiftedHigh;
+                    productLow ^= shiftedLow;
                 }
                 // The key shifts right one bit across both words; when a 1 falls off the low end,
                 // the top byte is XORed with the reduction value to keep the result in the field.
-                ulong bit = vv2 & 1;
-                vv2 = (vv2 >> 1) | (vv1 << 63);
-                vv1 >>= 1;
+                ulong bit = shiftedLow & 1;
+                shiftedLow = (shiftedLow >> 1) | (shiftedHigh << 63);
+                shiftedHigh >>= 1;
                 if ( bit == 1 )
-                    vv1 ^= 0xE100000000000000UL;
+                    shiftedHigh ^= 0xE100000000000000UL;
             }
-            high = res1;
-            low = res2;
+            high = productHigh;
+            low = productLow;
         }
 
         private static ulong readUInt64(byte[] data, int offset) {

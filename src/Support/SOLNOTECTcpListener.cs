@@ -285,7 +285,7 @@ public class SOLNOTECTcpListener : IDisposable {
 	/// <summary>Accept loop: each accepted client gets its own reader thread. Exits
 	/// when the listener is stopped (UnLink).</summary>
 	private void AcceptLoop() {
-		onConsole?.Invoke("SOLNOTECTcpListener.ihm>enter");
+		onConsole?.Invoke("SOLNOTECTcpListener.AcceptLoop>enter");
 		try {
 			while (listening) {
 				TcpListener current;
@@ -295,7 +295,7 @@ public class SOLNOTECTcpListener : IDisposable {
 				}
 				if (current == null)
 					break;
-				onConsole?.Invoke("SOLNOTECTcpListener.ihm>wait");
+				onConsole?.Invoke("SOLNOTECTcpListener.AcceptLoop>wait");
 				TcpClient accepted;
 				try {
 					accepted = current.AcceptTcpClient();
@@ -308,7 +308,7 @@ public class SOLNOTECTcpListener : IDisposable {
 					// the loop pauses 250 ms and retries, so a repeating error does not spin.
 					if (!listening)
 						break; // stopped: expected
-					onConsole?.Invoke(string.Format("SOLNOTECTcpListener.ihm>accept failure code={0}", e.SocketErrorCode));
+					onConsole?.Invoke(string.Format("SOLNOTECTcpListener.AcceptLoop>accept failure code={0}", e.SocketErrorCode));
 					Thread.Sleep(250); // transient: back off, keep accepting
 					continue;
 				}
@@ -354,22 +354,20 @@ public class SOLNOTECTcpListener : IDisposable {
 					} catch {}
 					break;
 				}
-				TcpClient w = accepted;
-				IPEndPoint v = remote;
 				// One untracked background thread per client; it ends when its socket closes.
-				new Thread(() => ClientLoop(w, v)) {IsBackground = true}.Start();
+				new Thread(() => ClientLoop(accepted, remote)) {IsBackground = true}.Start();
 			}
 		} catch (ThreadAbortException) {}
 		catch (Exception e) {
-			onException?.Invoke("SOLNOTECTcpListener.ihm>enter", e);
+			onException?.Invoke("SOLNOTECTcpListener.AcceptLoop>enter", e);
 		} finally {
-			onConsole?.Invoke("SOLNOTECTcpListener.ihm>exit");
+			onConsole?.Invoke("SOLNOTECTcpListener.AcceptLoop>exit");
 		}
 	}
 
 	/// <summary>Per-client reader for one endpoint; ends when its socket closes.</summary>
 	private void ClientLoop(TcpClient client, IPEndPoint remote) {
-		onConsole?.Invoke(string.Format("SOLNOTECTcpListener.ihm>enter, client={0}", remote));
+		onConsole?.Invoke(string.Format("SOLNOTECTcpListener.ClientLoop>enter, client={0}", remote));
 		// Records that onClientConnected fired, so onClientDisconnected is reported only for
 		// clients that were announced.
 		bool announced = false;
@@ -379,7 +377,7 @@ public class SOLNOTECTcpListener : IDisposable {
 				if (!clientMap.TryGetValue(remote, out var current) || current != client)
 					return;
 			}
-			onConsole?.Invoke(string.Format("SOLNOTECTcpListener.ihm>connected {0}", remote));
+			onConsole?.Invoke(string.Format("SOLNOTECTcpListener.ClientLoop>connected {0}", remote));
 			announced = true;
 			SafeFire(onClientConnected, remote, "SOLNOTECTcpListener.onClientConnected");
 			NetworkStream stream = client.GetStream();
@@ -396,7 +394,7 @@ public class SOLNOTECTcpListener : IDisposable {
 				if (count == 0)
 					break; // peer closed
 				if (traceRx)
-					onConsole?.Invoke(string.Format("SOLNOTECTcpListener.ihm>rx:{0},client={1}", count, remote));
+					onConsole?.Invoke(string.Format("SOLNOTECTcpListener.ClientLoop>rx:{0},client={1}", count, remote));
 				// Handler exceptions are caught per read and reported, so a failing delegate does
 				// not end the connection.
 				try {
@@ -413,20 +411,20 @@ public class SOLNOTECTcpListener : IDisposable {
 						if (charCount > 0)
 							onRxTrim(new string(chars, 0, charCount).Trim());
 					}
-				} catch (Exception x) { onException?.Invoke("SOLNOTECTcpListener.ihm>rx", x); }
+				} catch (Exception x) { onException?.Invoke("SOLNOTECTcpListener.ClientLoop>rx", x); }
 			}
 		} catch (System.IO.IOException e) {
 			// After UnLink these errors are the expected result of closing the socket, so they are
 			// reported only while still listening.
 			if (listening)
-				onConsole?.Invoke("SOLNOTECTcpListener.ihm>receive ended:" + e.Message);
+				onConsole?.Invoke("SOLNOTECTcpListener.ClientLoop>receive ended:" + e.Message);
 		} catch (SocketException e) {
 			if (listening)
-				onConsole?.Invoke(string.Format("SOLNOTECTcpListener.ihm>receive ended, code={0}", e.SocketErrorCode));
+				onConsole?.Invoke(string.Format("SOLNOTECTcpListener.ClientLoop>receive ended, code={0}", e.SocketErrorCode));
 		} catch (ObjectDisposedException) {}
 		catch (Exception e) {
 			if (listening)
-				onException?.Invoke("SOLNOTECTcpListener.ihm", e);
+				onException?.Invoke("SOLNOTECTcpListener.ClientLoop", e);
 		} finally {
 			// Remove only if the map still holds THIS socket (a same-endpoint
 			// reconnect may already have replaced it).
@@ -444,7 +442,7 @@ public class SOLNOTECTcpListener : IDisposable {
 			// its entry is already gone. In multi-client mode a socket whose entry was taken by a
 			// same-endpoint reconnect, or cleared by UnLink, reports nothing.
 			if (announced && (removed || !multiClient)) {
-				onConsole?.Invoke(string.Format("SOLNOTECTcpListener.ihm>disconnect {0}", remote));
+				onConsole?.Invoke(string.Format("SOLNOTECTcpListener.ClientLoop>disconnect {0}", remote));
 				SafeFire(onClientDisconnected, remote, "SOLNOTECTcpListener.onClientDisconnected");
 			}
 		}
@@ -467,8 +465,8 @@ public class SOLNOTECTcpListener : IDisposable {
 			return;
 		try {
 			handler.Invoke(endPoint);
-		} catch (Exception g) {
-			onException?.Invoke(source, g);
+		} catch (Exception e) {
+			onException?.Invoke(source, e);
 		}
 	}
 }

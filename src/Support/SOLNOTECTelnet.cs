@@ -226,7 +226,7 @@ public class SOLNOTECTelnet : IDisposable {
 	/// buffer, then waits on the buffer monitor, re-checking up to the deadline.
 	/// On success the consumed prefix is removed and the match is handed out.</summary>
 	private string ExpectMatch(string pattern, int timeoutMs, out Match result) {
-		onConsole?.Invoke(string.Format("SOLNOTECTelnet.iia timeoutMs={0}", timeoutMs));
+		onConsole?.Invoke(string.Format("SOLNOTECTelnet.ExpectMatch timeoutMs={0}", timeoutMs));
 		result = null;
 		try {
 			// Compiled on every call; an invalid pattern throws here and is reported, and the
@@ -244,7 +244,7 @@ public class SOLNOTECTelnet : IDisposable {
 						string matched = text.Substring(0, match.Index + match.Length);
 						buffer.Remove(0, match.Index + match.Length);
 						result = match;
-						onConsole?.Invoke("SOLNOTECTelnet.iia>matched:" + matched);
+						onConsole?.Invoke("SOLNOTECTelnet.ExpectMatch>matched:" + matched);
 						return matched;
 					}
 					int remaining = (int) (deadline - DateTime.UtcNow).TotalMilliseconds;
@@ -257,9 +257,9 @@ public class SOLNOTECTelnet : IDisposable {
 					Monitor.Wait(bufferLock, remaining);
 				}
 			}
-			onConsole?.Invoke("SOLNOTECTelnet.iia>" + (closed ? "Connection closed" : "timedout"));
-		} catch (Exception k) {
-			onException?.Invoke("SOLNOTECTelnet.iia", k);
+			onConsole?.Invoke("SOLNOTECTelnet.ExpectMatch>" + (closed ? "Connection closed" : "timedout"));
+		} catch (Exception e) {
+			onException?.Invoke("SOLNOTECTelnet.ExpectMatch", e);
 		}
 		return null;
 	}
@@ -308,7 +308,7 @@ public class SOLNOTECTelnet : IDisposable {
 
 	/// <summary>The session's socket reported its connection gone.</summary>
 	private void OnLinkGone() {
-		onConsole?.Invoke("SOLNOTECTelnet.iia>link gone");
+		onConsole?.Invoke("SOLNOTECTelnet.OnLinkGone");
 		lock (bufferLock) {
 			closed = true;
 			Monitor.PulseAll(bufferLock);
@@ -317,7 +317,7 @@ public class SOLNOTECTelnet : IDisposable {
 
 	/// <summary>One receive: console trace, negotiation filter, then the text buffer.</summary>
 	private void OnReceive(byte[] data) {
-		onConsole?.Invoke(string.Format("SOLNOTECTelnet.iia>rxLength={0}", data?.Length));
+		onConsole?.Invoke(string.Format("SOLNOTECTelnet.OnReceive>rxLength={0}", data?.Length));
 		try {
 			StringBuilder text = new StringBuilder();
 			byte[] replies;
@@ -346,7 +346,7 @@ public class SOLNOTECTelnet : IDisposable {
 			if (replies.Length != 0)
 				tcp?.TxSend(replies);
 		} catch (Exception x) {
-			onException?.Invoke("SOLNOTECTelnet.iia>rx", x);
+			onException?.Invoke("SOLNOTECTelnet.OnReceive>rx", x);
 		}
 	}
 }

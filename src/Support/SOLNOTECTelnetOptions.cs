@@ -145,10 +145,10 @@ public class SOLNOTECTelnetOptions {
 			case WILL:
 				// This reads as refuseAll || (option not ECHO and not SGA). WILL 0x18 gets DONT,
 				// and WILL SGA gets DO unless refuseAll is set.
-				return new byte[] {IAC, (byte) (refuseAll || option != ECHO && option != SGA ? DONT : DO), option};
+				return new byte[] {IAC, refuseAll || option != ECHO && option != SGA ? DONT : DO, option};
 			case DO:
 				// Only SGA is accepted here, so DO ECHO is answered WONT.
-				return new byte[] {IAC, (byte) (!refuseAll && option == SGA ? WILL : WONT), option};
+				return new byte[] {IAC, !refuseAll && option == SGA ? WILL : WONT, option};
 			default:
 				return new byte[0];
 		}

@@ -30,13 +30,13 @@ namespace SOLNOTEC.SDK.Device
 
         protected virtual CPLLCSDKExtensionUIButtonList newList( String item, Int32 number )
         {
-            return new CPLLCSDKExtensionUIButtonList( ipx(), ipy().coverType, 100, item, number );
+            return new CPLLCSDKExtensionUIButtonList( getOwner(), getButtonsDevice().coverType, 100, item, number );
         }
 
-        protected SOLNOTECBaseDevice cuw() => device;
+        protected SOLNOTECBaseDevice getDevice() => device;
 
-        protected ICPLLCOwner ipx() => owner;
+        protected ICPLLCOwner getOwner() => owner;
 
-        protected SOLNOTECListButtonsDevice ipy() => device;
+        protected SOLNOTECListButtonsDevice getButtonsDevice() => device;
     }
 }

@@ -19,8 +19,8 @@ namespace SOLNOTEC.SDK.Device
 
         protected override CPLLCSDKExtensionUIButtonList newList( String item, Int32 number )
         {
-            onConsole?.Invoke( string.Format( "CPLLCSDKDeviceListInterlock::newList({0}): item {1} number {2}", cuw().Name, item, number ) );
-            return new CPLLCSDKExtensionUIListInterlock( ipx(), ipy().coverType, 100, item, number );
+            onConsole?.Invoke( string.Format( "CPLLCSDKDeviceListInterlock::newList({0}): item {1} number {2}", getDevice().Name, item, number ) );
+            return new CPLLCSDKExtensionUIListInterlock( getOwner(), getButtonsDevice().coverType, 100, item, number );
         }
 
         public String Current
@@ -35,7 +35,7 @@ namespace SOLNOTEC.SDK.Device
         public void setMode( string mode)
         {
             // The message is logged even when the cast fails and setMode is skipped.
-            onConsole?.Invoke( "CPLLCSDKDeviceListInterlock::setMode():" + cuw().Name + " mode " + mode );
+            onConsole?.Invoke( "CPLLCSDKDeviceListInterlock::setMode():" + getDevice().Name + " mode " + mode );
             ( _list as CPLLCSDKExtensionUIListInterlock )?.setMode( mode );
         }
     }
