@@ -55,7 +55,7 @@ namespace SOLNOTEC.Support {
 		/// The heartbeat and watchdog timers exist only while a session is ready; ResetState
 		/// disposes both.
 		/// </summary>
-		private SOLNOTECTimer longPollTimer, queueWatchTimer, reconnectTimer;
+		private SOLNOTECTimer heartbeatTimer, queueWatchTimer, reconnectTimer;
 		/// <summary>
 		/// generation identifies the current session; any work tagged with an older value is stale.
 		/// reconnectAttempts drives the back-off and is zeroed once a session becomes ready.
@@ -75,7 +75,7 @@ namespace SOLNOTEC.Support {
 		/// Milliseconds since the Unix epoch at connect time. It is sent as subVersion in both
 		/// heartbeats and pull requests.
 		/// </summary>
-		private long brokerData = 0;
+		private long subVersion = 0;
 		private sealed partial class Connection {
 			/// <summary>
 			/// Shared by every Connection instance, so request ids stay distinct across brokers.
@@ -215,7 +215,7 @@ namespace SOLNOTEC.Support {
 				if(topicBrokers == null) { FailAndRetry(g, "RocketMQ: could not resolve topic route via NameServer " + nameServer + " for topic " + topic); return; }
 				if(topicBrokers.Count == 0) { FailAndRetry(g, "RocketMQ: topic " + topic + " has no subscribable queues. Retrying"); return; }
 
-				brokerData = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
+				subVersion = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
 
 				foreach(var kv in topicBrokers) {
 					var c = new Connection(this, kv.Key, g);
@@ -227,7 +227,7 @@ namespace SOLNOTEC.Support {
 					if(!current) { c.Close(); return; }
 					// Built once from the first broker connection and reused across reconnects.
 					// The mask keeps the tick count non-negative.
-					if(clientId.Length == 0) clientId = string.Format("{0}@{1}", c.localIP, Environment.TickCount & 0x7fffffff);
+					if(clientId.Length == 0) clientId = string.Format("{0}@{1}", c.localIP, Environment.TickCount & int.MaxValue);
 					var hb = BuildHeartbeat();
 					var hbr = RPC(c, 34, new Dictionary<string,string>(), hb);
 					if(hbr == null) { FailAndRetry(g, "RocketMQ: broker " + kv.Key + ": heartbeat failed. Retrying"); return; }
@@ -251,7 +251,7 @@ namespace SOLNOTEC.Support {
 					readyQueues = new List<BrokerQueue>(queues);
 					// Heartbeats are re-sent periodically to every connection, and the watchdog
 					// checks for pulls that never answer.
-					longPollTimer = new SOLNOTECTimer(SendHeartbeat, 30, true, false);
+					heartbeatTimer = new SOLNOTECTimer(SendHeartbeat, 30, true, false);
 					queueWatchTimer = new SOLNOTECTimer(CheckQueueWatchdog, 10, true, false);
 				}
 				// Pulls start outside the lock because StartPull takes the lock itself and then
@@ -275,13 +275,13 @@ namespace SOLNOTEC.Support {
 		/// </summary>
 		private Dictionary<string,List<int>> ResolveTopic() {
 			onConsole?.Invoke("RocketMQ.ResolveTopic(): Starting. topic: " + topic);
-			foreach(var ns0 in nameServer.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) {
-				var c = new Connection(this, ns0.Trim(), -1);
+			foreach(var server in nameServer.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) {
+				var c = new Connection(this, server.Trim(), -1);
 				try {
 					if(!c.Open()) continue;
 					var r = RPC(c, 105, new Dictionary<string,string> { { "topic", topic }, { "AcceptStandardJsonOnly", "true"}}, null);
 					if(r == null) continue;
-					if(r.code != 0) { onError?.Invoke(string.Format("RocketMQ: GET_ROUTEINFO from {0} for '{1}' returned code {2} ({3})", ns0, topic, r.code, r.remark)); continue;}
+					if(r.code != 0) { onError?.Invoke(string.Format("RocketMQ: GET_ROUTEINFO from {0} for '{1}' returned code {2} ({3})", server, topic, r.code, r.remark)); continue;}
 					return ParseTopicRouteStandardJson(Encoding.UTF8.GetString(r.body ?? new byte[0]));
 				} finally { c.Close(); }
 			}
@@ -296,20 +296,20 @@ namespace SOLNOTEC.Support {
 		private Dictionary<string,List<int>> ParseTopicRouteStandardJson(string json) {
 			onConsole?.Invoke("RocketMQ.ParseTopicRouteStandardJson(): Starting. json: " + json);
 			var root = JObject.Parse(json);
-			var idName = new Dictionary<string,string>();
+			var brokerAddresses = new Dictionary<string,string>();
 			var readable = new Dictionary<string,List<int>>();
 
 			foreach(var bd in (root["brokerDatas"] as JArray) ?? new JArray()) {
 				var n = (string)bd["brokerName"];
 				var addr = (string)(bd["brokerAddrs"] as JObject)?["0"];
-				if(n != null && addr != null) idName[n] = addr;
+				if(n != null && addr != null) brokerAddresses[n] = addr;
 			}
 			foreach(var q in (root["queueDatas"] as JArray) ?? new JArray()) {
 				var n = (string)q["brokerName"];
 				int rCount = (int?)q["readQueueNums"] ?? 0;
 				int perm = (int?)q["perm"] ?? 4;
-				if(n == null || (perm & 4) == 0 || !idName.ContainsKey(n)) continue;
-				if(!readable.TryGetValue(idName[n], out var list)) readable[idName[n]] = list = new List<int>();
+				if(n == null || (perm & 4) == 0 || !brokerAddresses.ContainsKey(n)) continue;
+				if(!readable.TryGetValue(brokerAddresses[n], out var list)) readable[brokerAddresses[n]] = list = new List<int>();
 				for(int i = 0; i < rCount; i++) list.Add(i);
 			}
 			return readable;
@@ -327,13 +327,13 @@ namespace SOLNOTEC.Support {
 			ResponseResult result = null;
 
 			try {
-				var opaque = c.Send(code, ext, body, new Action<ResponseResult>(r => {
+				var opaque = c.Send(code, ext, body, r => {
 					lock(sync) {
 						if(completed) return;
 						result = r;
 						done.Set();
 					}
-				}), false);
+				}, false);
 				if(opaque < 0) return null;
 				// Removing the pending entry on timeout stops the map from keeping callbacks that
 				// will never fire.
@@ -358,23 +358,23 @@ namespace SOLNOTEC.Support {
 			if(getOffset == null) return -1;
 			if(getOffset.code == 0 && getOffset.GetExtLong("offset") > 0) return getOffset.GetExtLong("offset");
 			if(getOffset.code != 0 && getOffset.code != 22) { onError?.Invoke(string.Format("RocketMQ: QUERY_CONSUMER_OFFSET q{0} code {1} ({2})", queueId, getOffset.code, getOffset.remark)); return -1; }
-			var m2 = RPC(c, 30, new Dictionary<string,string> { { "topic", topic }, { "QueueId", queueId.ToString() } }, null);
-			if(m2 == null || m2.code != 0) return -1;
-			return m2.GetExtLong("offset");
+			var fallback = RPC(c, 30, new Dictionary<string,string> { { "topic", topic }, { "QueueId", queueId.ToString() } }, null);
+			if(fallback == null || fallback.code != 0) return -1;
+			return fallback.GetExtLong("offset");
 		}
 		/// <summary>
 		/// The heartbeat body is compact JSON describing one consumer group with one TAG
 		/// subscription to the topic, filtered by tags.
 		/// </summary>
 		private byte[] BuildHeartbeat() {
-			onConsole?.Invoke("RocketMQ.BuildHeart(): clientId: " + clientId);
+			onConsole?.Invoke("RocketMQ.BuildHeartbeat(): clientId: " + clientId);
 			var subData = new JObject {
 				{ "classFilter", false },
 				{ "topic", topic },
 				{ "subString", tags },
 				{ "codeSet", new JArray() },
 				{ "tagsSet", new JArray() },
-				{ "subVersion", brokerData },
+				{ "subVersion", subVersion },
 				{ "expressionType", "TAG" }
 			};
 			var consumerData = new JObject {
@@ -385,12 +385,12 @@ namespace SOLNOTEC.Support {
 				{ "subscriptionDataSet", new JArray { subData } },
 				{ "unitMode", false }
 			};
-			var hearbeat = new JObject {
+			var heartbeat = new JObject {
 				{ "clientID", clientId },
 				{ "producerDataSet", new JArray() },
 				{ "consumerDataSet", new JArray { consumerData } },
 			};
-			return Encoding.UTF8.GetBytes(hearbeat.ToString(Newtonsoft.Json.Formatting.None));
+			return Encoding.UTF8.GetBytes(heartbeat.ToString(Newtonsoft.Json.Formatting.None));
 		}
 		/// <summary>
 		/// The body is built once per tick and sent to every live connection without waiting for
@@ -428,9 +428,9 @@ namespace SOLNOTEC.Support {
 		}
 		private void ResetState() {
 			onConsole?.Invoke("RocketMQ.ResetState():");
-			longPollTimer?.Dispose();
+			heartbeatTimer?.Dispose();
 			queueWatchTimer?.Dispose();
-			longPollTimer = null;
+			heartbeatTimer = null;
 			queueWatchTimer = null;
 			foreach(var q in queues) { q.pullTimer?.Dispose(); q.pullTimer = null; }
 		}
@@ -450,7 +450,7 @@ namespace SOLNOTEC.Support {
 			// The low bit is added only when a position is known. Offset 0 gives 6; offset 120
 			// gives 7.
 			var sysFlag = 0x6 | (q.pullOffset > 0 ? 1 : 0);
-			q.connection.Send(11, new Dictionary<string,string> { { "ConsumerGroup", consumerGroup }, { "topic", topic }, { "QueueId", q.queueId.ToString() }, { "QueueOffset", q.pullOffset.ToString() }, { "MaxMsgNums", maxMessages.ToString() }, { "SysFlag", sysFlag.ToString() }, { "CommitOffset", q.pullOffset.ToString() }, { "LongPullingTimeout", "15000" }, { "Tags", tags }, { "subVersion", brokerData.ToString() }, { "expressionType", "TAG" } }, null, r => OnPullPollResponse(q, r), false);
+			q.connection.Send(11, new Dictionary<string,string> { { "ConsumerGroup", consumerGroup }, { "topic", topic }, { "QueueId", q.queueId.ToString() }, { "QueueOffset", q.pullOffset.ToString() }, { "MaxMsgNums", maxMessages.ToString() }, { "SysFlag", sysFlag.ToString() }, { "CommitOffset", q.pullOffset.ToString() }, { "LongPullingTimeout", "15000" }, { "Tags", tags }, { "subVersion", subVersion.ToString() }, { "expressionType", "TAG" } }, null, r => OnPullPollResponse(q, r), false);
 		}
 		/// <summary>
 		/// A reply from an older generation is dropped. Otherwise the result decides the next pull:
@@ -473,8 +473,7 @@ namespace SOLNOTEC.Support {
 
 			try {
 				var next = r.GetExtLong("nextBeginOffset");
-				int foundPulls = r.code;
-				if(foundPulls == 0) {
+				if(r.code == 0) {
 					var msgs = DecodeMessageList(r.body ?? new byte[0]);
 					long max = -1;
 					foreach(var m in msgs) {

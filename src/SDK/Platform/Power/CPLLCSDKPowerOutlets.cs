@@ -112,9 +112,9 @@ namespace SOLNOTEC.SDK.Platform.Power
             owner.onConsoleDelegate()?.Invoke(string.Format(context.cl53735, nameof(CPLLCSDKPowerOutlets), Id, paired));
             try
             {
-                var tile = outletsList();
-                if (tile.Count == 0) return paired;
-                cachedOutlets = tile;
+                var listed = outletsList();
+                if (listed.Count == 0) return paired;
+                cachedOutlets = listed;
                 if (paired)
                 {
                     online();
@@ -137,8 +137,8 @@ namespace SOLNOTEC.SDK.Platform.Power
                     var entity = makeTile();
                     // Passes the model object that belongs to the tile just built: powerModel for
                     // a power controller, listDevice for a relay list.
-                    var base_ = entity is CPLLCSDKPairedModel ? powerModel : listDevice;
-                    owner.establishPairedDevice(entity, base_);
+                    var pairedDevice = entity is CPLLCSDKPairedModel ? powerModel : listDevice;
+                    owner.establishPairedDevice(entity, pairedDevice);
                     if (publish) owner.onEndDevice();
                     paired = true;
                     return true;
@@ -206,7 +206,7 @@ namespace SOLNOTEC.SDK.Platform.Power
             if (owner.isStopping) return;
             try
             {
-                var target = pc is object ? (SOLNOTECBaseDevice)powerModel : relays is object ? listDevice : null;
+                var target = pc is object ? powerModel : relays is object ? listDevice : null;
                 if (target == null) return;
                 target.isAvailable = isOnline();
                 target.Name = fetchName();
@@ -295,7 +295,7 @@ namespace SOLNOTEC.SDK.Platform.Power
         private void online()
         {
             owner.onConsoleDelegate()?.Invoke(context.cl54270 + Id);
-            var target = pc is object ? (SOLNOTECBaseDevice)powerModel : listDevice;
+            var target = pc is object ? powerModel : listDevice;
             // Only a device currently marked unavailable is touched, so steady reads publish no
             // updates.
             if (owner.isStopping || target == null || target.isAvailable) return;
@@ -378,10 +378,10 @@ namespace SOLNOTEC.SDK.Platform.Power
         private List<SOLNOTECRelayDevice> outletsList()
         {
             owner.onConsoleDelegate()?.Invoke(context.cl54026 + Id);
-            var tile = outlets?.Invoke();
-            return tile == null
+            var listed = outlets?.Invoke();
+            return listed == null
                 ? new List<SOLNOTECRelayDevice>()
-                : tile.Where(outlet => outlet != null).OrderBy(circuitFor).ToList();
+                : listed.Where(outlet => outlet != null).OrderBy(circuitFor).ToList();
         }
 
         /// <summary>
@@ -390,9 +390,9 @@ namespace SOLNOTEC.SDK.Platform.Power
         private SOLNOTECRelayDevice readOutlet(int circuit)
         {
             owner.onConsoleDelegate()?.Invoke(string.Format(context.cl53898, nameof(CPLLCSDKPowerOutlets), Id, circuit));
-            var tile = outletsList();
-            if (tile.Count == 0) tile = cachedOutlets;
-            return tile.FirstOrDefault(outlet => number(outlet) == circuit);
+            var listed = outletsList();
+            if (listed.Count == 0) listed = cachedOutlets;
+            return listed.FirstOrDefault(outlet => number(outlet) == circuit);
         }
 
         private string fetchName()
