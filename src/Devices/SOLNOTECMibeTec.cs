@@ -435,24 +435,24 @@ namespace SOLNOTEC.Devices
         private void SetIdentity(JObject r)
         {
             onConsole?.Invoke("SOLNOTECMibeTec SetIdentity");
-            JObject location = SOLNOTECJson.obj(SOLNOTECJson.@get(r, "devices", "0"));
-            JObject environment = SOLNOTECJson.obj(SOLNOTECJson.@get(location, "environment"));
-            JToken lists = SOLNOTECJson.@get(r, "interfaces", "0");
-            string units = SOLNOTECJson.text(SOLNOTECJson.@get(r, "temperature_unit"), string.Empty, true);
-            Model = SOLNOTECJson.text(SOLNOTECJson.@get(r, "model"), Model, true);
-            SerialNumber = SOLNOTECJson.text(SOLNOTECJson.@get(r, "serial_number"), SerialNumber, true);
-            FirmwareVersion = SOLNOTECJson.text(SOLNOTECJson.@get(r, "firmware_version"), FirmwareVersion, true);
-            MAC = SOLNOTECJson.text(lists, MAC, true);
-            SetName(SOLNOTECJson.text(SOLNOTECJson.@get(location, "name"), Name, true));
+            JObject location = SOLNOTECJson.obj(SOLNOTECJson.get(r, "devices", "0"));
+            JObject environment = SOLNOTECJson.obj(SOLNOTECJson.get(location, "environment"));
+            JToken firstInterface = SOLNOTECJson.get(r, "interfaces", "0");
+            string units = SOLNOTECJson.text(SOLNOTECJson.get(r, "temperature_unit"), string.Empty, true);
+            Model = SOLNOTECJson.text(SOLNOTECJson.get(r, "model"), Model, true);
+            SerialNumber = SOLNOTECJson.text(SOLNOTECJson.get(r, "serial_number"), SerialNumber, true);
+            FirmwareVersion = SOLNOTECJson.text(SOLNOTECJson.get(r, "firmware_version"), FirmwareVersion, true);
+            MAC = SOLNOTECJson.text(firstInterface, MAC, true);
+            SetName(SOLNOTECJson.text(SOLNOTECJson.get(location, "name"), Name, true));
             if (units != string.Empty) { SetTemperatureUnits(units); }
             if (environment != null)
             {
-                double? e = SOLNOTECJson.number(SOLNOTECJson.@get(environment, "voltage"), false);
-                SetVoltage(e.HasValue ? e : SOLNOTECJson.number(SOLNOTECJson.@get(environment, "input_voltage"), false));
-                SetCurrent(SOLNOTECJson.number(SOLNOTECJson.@get(environment, "amps"), false));
-                SetPower(SOLNOTECJson.number(SOLNOTECJson.@get(environment, "power"), false));
-                SetEnergy(SOLNOTECJson.number(SOLNOTECJson.@get(environment, "energy"), false));
-                SetTemperature(SOLNOTECJson.number(SOLNOTECJson.@get(environment, "temperature"), false));
+                double? voltage = SOLNOTECJson.number(SOLNOTECJson.get(environment, "voltage"), false);
+                SetVoltage(voltage.HasValue ? voltage : SOLNOTECJson.number(SOLNOTECJson.get(environment, "input_voltage"), false));
+                SetCurrent(SOLNOTECJson.number(SOLNOTECJson.get(environment, "amps"), false));
+                SetPower(SOLNOTECJson.number(SOLNOTECJson.get(environment, "power"), false));
+                SetEnergy(SOLNOTECJson.number(SOLNOTECJson.get(environment, "energy"), false));
+                SetTemperature(SOLNOTECJson.number(SOLNOTECJson.get(environment, "temperature"), false));
             }
             onConsole?.Invoke("SOLNOTECMibeTec " + Model + " \"" + Name + "\"  firmware " + FirmwareVersion + "  /  " + MAC + "  /  "
                 + (Voltage.HasValue ? Voltage.Value.ToString(CultureInfo.InvariantCulture) : null) + " V  "
@@ -465,20 +465,20 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("SOLNOTECMibeTec SetOutlets");
             List<JObject> entities = new List<JObject>();
             int i;
-            JArray devices = SOLNOTECJson.array(SOLNOTECJson.@get(r, "devices"));
+            JArray devices = SOLNOTECJson.array(SOLNOTECJson.get(r, "devices"));
             if (devices != null)
             {
                 foreach (JToken token in devices)
                 {
-                    JArray children = SOLNOTECJson.array(SOLNOTECJson.@get(token, "outlets"));
+                    JArray children = SOLNOTECJson.array(SOLNOTECJson.get(token, "outlets"));
                     if (children == null) { continue; }
                     foreach (JToken child in children)
                     {
                         JObject d = SOLNOTECJson.obj(child);
-                        string type = SOLNOTECJson.text(SOLNOTECJson.@get(d, "type"), "outlet", true);
+                        string type = SOLNOTECJson.text(SOLNOTECJson.get(d, "type"), "outlet", true);
                         // Entries with no id, or whose type lacks "outlet", are skipped. A missing
                         // type counts as "outlet".
-                        if (d == null || SOLNOTECJson.text(SOLNOTECJson.@get(d, "id"), string.Empty, true) == string.Empty || type.IndexOf("outlet", StringComparison.OrdinalIgnoreCase) < 0) { continue; }
+                        if (d == null || SOLNOTECJson.text(SOLNOTECJson.get(d, "id"), string.Empty, true) == string.Empty || type.IndexOf("outlet", StringComparison.OrdinalIgnoreCase) < 0) { continue; }
                         entities.Add(d);
                     }
                 }
@@ -494,10 +494,10 @@ namespace SOLNOTEC.Devices
                 {
                     int index = i + 1;
                     JObject d = entities[i];
-                    string id   = SOLNOTECJson.text(SOLNOTECJson.@get(d, "id"), string.Empty, true);
-                    string name = SOLNOTECJson.text(SOLNOTECJson.@get(d, "name"), string.Empty, true);
+                    string id   = SOLNOTECJson.text(SOLNOTECJson.get(d, "id"), string.Empty, true);
+                    string name = SOLNOTECJson.text(SOLNOTECJson.get(d, "name"), string.Empty, true);
                     DateTime until;
-                    long? present_value = SOLNOTECJson.whole(SOLNOTECJson.@get(d, "present_value"), false);
+                    long? present_value = SOLNOTECJson.whole(SOLNOTECJson.get(d, "present_value"), false);
                     // On only when present_value is exactly 1. A missing or any other value reads
                     // as off.
                     bool on = present_value == 1;

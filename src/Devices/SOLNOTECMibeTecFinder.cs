@@ -123,17 +123,17 @@ namespace SOLNOTEC.Devices
             {
                 List<Thread>  threads = services.Skip (i).Take (8).Select (h => new Thread (delegate () { SOLNOTECMdnsService  cfg = ConfigService (h); if (cfg != null) { lock (records) { records.Add (cfg); } } })).ToList ();
 
-                foreach (Thread j in threads)
+                foreach (Thread thread in threads)
                 {
-                    j.Start ();
+                    thread.Start ();
                 }
 
-                foreach (Thread j in threads)
+                foreach (Thread thread in threads)
                 {
                     // Join only waits. A thread still running after the timeout is not stopped,
                     // and a result it adds after the merge below has released the lock is not
                     // among the returned candidates.
-                    j.Join (seconds * 1000 + 5000); 
+                    thread.Join (seconds * 1000 + 5000); 
                 }
             }
 

@@ -162,11 +162,11 @@ namespace SOLNOTEC.License
             lFlagSku        = new SOLNOTECFileFlag (c.sn ( 1257631906 ) , sku);
             lFlagDefault    = new SOLNOTECFileFlag (c.sn ( 1257631906 ) , c.sn ( 1257631898 ));
 
-            foreach (SOLNOTECFileFlag h in new [] { lFlagSku , lFlagDefault })
+            foreach (SOLNOTECFileFlag flag in new [] { lFlagSku , lFlagDefault })
             {
-                h.onException = OnException;
-                h.onChanged   = OnFlagChanged;
-                h.Start ();
+                flag.onException = OnException;
+                flag.onChanged   = OnFlagChanged;
+                flag.Start ();
             }
 
             if (alsoOn == null)
