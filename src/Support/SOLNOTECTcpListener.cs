@@ -272,7 +272,7 @@ public class SOLNOTECTcpListener : IDisposable {
 				// The wait is bounded at 3 seconds; on timeout the background thread is left
 				// running and only a trace line is written.
 				if (!oldThread.Join(TimeSpan.FromSeconds(3))) {
-					onConsole?.Invoke("SOLNOTECTcpListener.UnLink>write loop did not stop");
+					onConsole?.Invoke("SOLNOTECTcpListener.UnLink>accept loop did not stop");
 				}
 			} catch (Exception e) {
 				onException?.Invoke("SOLNOTECTcpListener.UnLink", e);
