@@ -1,10 +1,11 @@
 /*
  * The rest of SOLNOTECMibeTecFinder: which browsed hosts may be units, and the web service record
  * of each, looked up by browsing the HTTPS service type and the other web type at the same time, so
- * that both fit in one browse time; the HTTPS record is taken first.
+ * that both fit in one browse time, once a pass for all hosts; the HTTPS record is taken first.
  */
 using SOLNOTEC.Support;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -12,6 +13,13 @@ namespace SOLNOTEC.Devices
 {
     public partial class SOLNOTECMibeTecFinder
     {
+        /// <summary>
+        /// The HTTPS and web browses of the current FindCandidates pass: the first ConfigService
+        /// call starts them and every host's lookup reads the same answers.
+        /// </summary>
+        private Task<List<SOLNOTECMdnsService>> [] webBrowses;
+        private readonly object webBrowsesLock = new object ();
+
         /// <summary>
         /// A host may be a unit when, with the fixed suffix stripped, it starts with the fixed
         /// prefix or contains the second fixed text, ignoring case.
@@ -31,7 +39,14 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private SOLNOTECMdnsService ConfigService (string host)
         {
-            foreach (var browse in new [] { c.sn ( 1257632358 ) , c.sn ( 1257632372 ) }.Select (service => Task.Run (() => Browse (service))).ToList ())
+            Task<List<SOLNOTECMdnsService>> [] browses;
+
+            lock (webBrowsesLock)
+            {
+                browses = webBrowses ??= new [] { c.sn ( 1257632358 ) , c.sn ( 1257632372 ) }.Select (service => Task.Run (() => Browse (service))).ToArray ();
+            }
+
+            foreach (var browse in browses)
             {
                 SOLNOTECMdnsService found = browse.Result.FirstOrDefault (s => string.Equals (PTRHost (s.Host) , PTRHost (host) , StringComparison.OrdinalIgnoreCase));
 

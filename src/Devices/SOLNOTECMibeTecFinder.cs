@@ -116,6 +116,9 @@ namespace SOLNOTEC.Devices
 
             List<SOLNOTECMdnsService> records = new List<SOLNOTECMdnsService> ();
 
+            // Each pass browses the web service types afresh.
+            lock (webBrowsesLock) { webBrowses = null; }
+
             // Hosts are handled eight at a time, and each batch is joined before the next starts:
             // 20 hosts run as batches of 8, 8 and 4, so at most eight ConfigService calls run at
             // once.
